@@ -1,0 +1,32 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Collections;
+using System.ComponentModel;
+using System.Threading;
+
+namespace NationalInstruments.LabVIEW
+{	
+	internal sealed class SyncInvokeTable 
+	{
+		private Object m_lock;
+		Hashtable m_syncInvokeTable; 
+		
+		public SyncInvokeTable() 
+		{
+			m_syncInvokeTable = new Hashtable();
+			m_lock = new Object();
+		}
+
+		public void AddControl(Object key, ISynchronizeInvoke control)
+		{
+			Object gcHandle = GCHandle.Alloc(control, GCHandleType.Weak);
+			Monitor.Enter(m_lock);
+			try {
+				m_syncInvokeTable[key] = gcHandle;
+			}
+			finally {
+				Monitor.Exit(m_lock);
+			}
+		}
+	}
+}

@@ -1,0 +1,245 @@
+namespace NationalInstruments.LabVIEW
+{
+	using System;
+	using System.Windows.Forms;
+	using System.Reflection;
+	using System.Reflection.Emit;
+	using System.Text;
+	using System.Runtime.InteropServices;
+
+	// Support utilities
+
+	public sealed partial class DNObjUtils
+	{
+		static public System.Reflection.Assembly LoadAnAssembly (string assemblyName, string assemblyPath)
+		{
+			System.Reflection.Assembly assem = null;
+
+			try
+			{
+				if (assemblyPath == null)
+					assemblyPath = "";
+				else
+					assemblyPath = assemblyPath.Trim();
+
+				if (assemblyName == null)
+					assemblyName = "";
+				else 
+					assemblyName = assemblyName.Trim();
+
+				if (assemblyName.Length > 0)
+				{
+					CompInfoAssemblyResolver.RegisterAssemblyPath (assemblyName, assemblyPath);
+					assem = System.Reflection.Assembly.Load (assemblyName);
+				}
+			}
+			catch (System.Exception)
+			{
+				assem = null;
+			}
+
+			return assem;
+		}
+
+		/// <summary>
+		/// given an assembly, returns its path
+		/// </summary>
+		/// <remarks>returns null if the assembly is in the GAC</remarks>
+		static public string GetAssemblyPath (Assembly assembly)
+		{
+			string assemblyPath = null;
+
+			if (!assembly.GlobalAssemblyCache && string.Compare (assembly.GetName().Name, "mscorlib", true) != 0)
+				// The CodeBase property can have the form of a URL. Since we are only dealing with files
+				// we must use the EscapedCodeBase property.
+				assemblyPath = assembly.EscapedCodeBase;
+			
+			if (assemblyPath != null)
+			{
+				Uri assemblyUri = new Uri (assemblyPath);
+				if (assemblyUri.IsFile)
+					assemblyPath = assemblyUri.LocalPath;
+				else
+					assemblyPath = null;
+			}
+			
+			return assemblyPath;
+		}
+
+		[return: MarshalAs (UnmanagedType.U1)]
+		static public bool TypeEqualsIgnoreVersion (Type full, string typeName, string assemblyName)
+		{
+			// Need the != instead of compare so that null!="" 
+			if (typeName != full.FullName)
+				return false;
+			
+			return AssemblyEqualsIgnoreVersion (full.Assembly, assemblyName);
+		}
+
+		/// <summary>
+		/// Frees the pLVTypeInfo struct
+		/// </summary>
+		static public unsafe void FreeTypeInfo (LVTypeInfo* pTypeInfo)
+		{
+			if (pTypeInfo != null)
+			{
+				UInt32 pPtr;
+	
+				UInt32 freeThis = (UInt32) pTypeInfo->TypeName;
+
+				if (freeThis != 0)
+				{
+					System.IntPtr dummy1 = new System.IntPtr (freeThis);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					pTypeInfo->TypeName = 0;
+				}
+				
+				freeThis = (UInt32) pTypeInfo->SupportData;
+				if (freeThis != 0)
+				{
+					System.IntPtr dummy1 = new System.IntPtr (freeThis);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					pTypeInfo->SupportData = 0;
+				}
+
+				freeThis = (UInt32) pTypeInfo->AssemblyName;
+				if (freeThis != 0)
+				{
+					System.IntPtr dummy1 = new System.IntPtr (freeThis);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					pTypeInfo->AssemblyName = System.IntPtr.Zero;
+				}
+
+				freeThis = (UInt32) pTypeInfo->FieldInfo;
+				if (freeThis != 0)
+				{
+					System.IntPtr dummy1 = new System.IntPtr (freeThis);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					pTypeInfo->FieldInfo = System.IntPtr.Zero;
+				}
+
+				freeThis = (UInt32)pTypeInfo->ValueA;
+				if (freeThis != 0) 
+				{
+					System.IntPtr dummy1 = new System.IntPtr (freeThis);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					pTypeInfo->ValueA = System.IntPtr.Zero;
+				}
+
+				freeThis = (UInt32)pTypeInfo->ValueB;
+				if (freeThis != 0) 
+				{
+					System.IntPtr dummy1 = new System.IntPtr (freeThis);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					pTypeInfo->ValueB = System.IntPtr.Zero;
+				}
+
+				pPtr = (UInt32)pTypeInfo->EnumInfo;
+
+
+				if (pPtr != 0)
+				{
+					FreeLVEnumInfo (pPtr);
+					pTypeInfo->EnumInfo = System.IntPtr.Zero;
+				}
+				
+
+			}  // if pTypeInfo != 0
+		} // func
+
+		static public String BytesToHexString(Byte[] bytes)
+		{
+			int i;
+
+			if (bytes == null || bytes.Length == 0) {
+			     return "null";
+			}
+
+			StringBuilder temp = new StringBuilder (0xff);
+			temp.Length = 0;
+
+			for (i = 0; i < bytes.Length; i++)
+			{
+				byte curByte = bytes[i];
+				temp.Append (curByte.ToString ("x2"));
+			}
+
+			return temp.ToString();
+		}
+
+		/// <summary>
+		/// Frees a pointer.
+		/// </summary>
+		static public unsafe void Free (void* arg)
+		{
+			if (arg != null)
+				Module1.free (arg);
+		}
+		static public void HFree (System.IntPtr arg)
+		{
+			System.IntPtr null1 = new System.IntPtr(0);
+			if (!arg.Equals(null1)) {
+			    System.Runtime.InteropServices.Marshal.FreeHGlobal (arg);
+			}
+		}
+
+		/// <summary>
+		/// Clearer method for converting strings to ansi char*.
+		/// Transfers the string onto the native memory heap 
+		/// using  Marshal.  Mem owned by code who gets ptr, it needs to be freed
+		/// </summary>
+		static public unsafe sbyte* ToAnsiString(String arg)
+		{
+			System.IntPtr intPtrVariable = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(arg);
+			return (sbyte*) intPtrVariable.ToPointer ();
+	}
+
+		/// <summary>
+		/// Function to match ToAnsiString which releases native pointer value
+		/// </summary>
+		static public unsafe void FreeAnsiString(sbyte* arg)
+		{
+			System.IntPtr intPtrVariable = new System.IntPtr((void*) arg);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (intPtrVariable);
+		}
+
+		/// <summary>
+		/// Clearer method for converting strings to unicode char*.
+		/// Transfers the string onto the native memory heap 
+		/// using  Marshal.  Mem owned by code who gets ptr, it needs to be freed
+		/// </summary>
+		static public unsafe char* ToUnicodeString(String arg)
+		{
+			System.IntPtr intPtrVariable = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUni(arg);
+			return (char*)intPtrVariable.ToPointer ();
+	}
+
+		/// <summary>
+		/// Function to match ToUnicodeString which releases native pointer value
+		/// </summary>
+		static public unsafe void FreeUnicodeString(char* arg)
+		{
+			System.IntPtr intPtrVariable = new System.IntPtr ((void*) arg);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (intPtrVariable);
+		}
+
+		/// <summary>
+		/// Clearer method for turning a string into a BSTR,  mem owned by code that allocated it, user is responsible for freeing
+		/// </summary>
+		/// <param name="arg"></param>
+		/// <returns></returns>
+		static public System.IntPtr ToBSTR (String arg)
+		{
+			return System.Runtime.InteropServices.Marshal.StringToBSTR(arg);
+		}
+
+		/// <summary>
+		/// Method to free a BSTR object
+		/// </summary>
+		/// <param name="arg"></param>
+		static public void FreeBSTR (System.IntPtr arg)
+		{
+			System.Runtime.InteropServices.Marshal.FreeBSTR(arg);
+		}
+	}  // DNObjUtils
+}  // namespace LabVIEW
