@@ -16,8 +16,8 @@ namespace NationalInstruments.LabVIEW
             if (pAssembly == null) return;
             try 
             {
-                pAssembly->Name       = DNObjUtils.ToUnicodeString(assembly.FullName);
-                pAssembly->CodeBase   = DNObjUtils.ToUnicodeString(DNObjUtils.GetAssemblyPath(assembly));
+                pAssembly->strongName = DNObjUtils.ToUnicodeString(assembly.FullName);
+                pAssembly->codebase   = DNObjUtils.ToUnicodeString(DNObjUtils.GetAssemblyPath(assembly));
             }
             catch (Exception) 
             { 
@@ -32,8 +32,8 @@ namespace NationalInstruments.LabVIEW
             if (pAssembly == null) return;
             try 
             {
-                pAssembly->Name       = DNObjUtils.ToUnicodeString(assemblyName.FullName);
-                pAssembly->CodeBase   = 0; // the assemblyName does not have a CodeBase
+                pAssembly->strongName = DNObjUtils.ToUnicodeString(assemblyName.FullName);
+                pAssembly->codebase   = null; // the assemblyName does not have a CodeBase
             }
             catch (Exception) 
             {
@@ -50,18 +50,18 @@ namespace NationalInstruments.LabVIEW
         {
             if (pAssembly != null) 
             {
-                uint hName = (uint)pAssembly->Name;
-                if (hName != 0) 
+                char* hName = pAssembly->strongName;
+                if (hName != null) 
                 {
                     DNObjUtils.FreeUnicodeString(hName);
-                    pAssembly->Name = 0;
+                    pAssembly->strongName = null;
                 }
                 
-                uint hPath = (uint)pAssembly->CodeBase;
-                if (hPath != 0) 
+                char* hPath = pAssembly->codebase;
+                if (hPath != null) 
                 {
                     DNObjUtils.FreeUnicodeString(hPath);
-                    pAssembly->CodeBase = 0;
+                    pAssembly->codebase = null;
                 }
              }
         }
@@ -100,29 +100,29 @@ namespace NationalInstruments.LabVIEW
         {
             if (pAssemblyInfo != null) 
             {
-                uint hName = (uint)pAssemblyInfo->Name;
-                if (hName != 0) 
+                char* hName = pAssemblyInfo->Name;
+                if (hName != null) 
                 {
                     DNObjUtils.FreeUnicodeString(hName);
-                    pAssemblyInfo->Name = 0;
+                    pAssemblyInfo->Name = null;
                 }
-                uint hCodeBase = (uint)pAssemblyInfo->CodeBase;
-                if (hCodeBase != 0) 
+                char* hCodeBase = pAssemblyInfo->CodeBase;
+                if (hCodeBase != null) 
                 {
                     DNObjUtils.FreeUnicodeString(hCodeBase);
-                    pAssemblyInfo->CodeBase = 0;
+                    pAssemblyInfo->CodeBase = null;
                 }
-                uint hRuntimeVersion = (uint)pAssemblyInfo->RuntimeVersion;
-                if (hRuntimeVersion != 0) 
+                char* hRuntimeVersion = pAssemblyInfo->RuntimeVersion;
+                if (hRuntimeVersion != null) 
                 {
                     DNObjUtils.FreeUnicodeString(hRuntimeVersion);
-                    pAssemblyInfo->RuntimeVersion = 0;
+                    pAssemblyInfo->RuntimeVersion = null;
                 }
-                uint hCulture = (uint)pAssemblyInfo->Culture;
-                if (hCulture != 0)
+                char* hCulture = pAssemblyInfo->Culture;
+                if (hCulture != null)
                 {
                     DNObjUtils.FreeUnicodeString(hCulture);
-                    pAssemblyInfo->Culture = 0;
+                    pAssemblyInfo->Culture = null;
                 }
             }
         }
@@ -223,11 +223,11 @@ namespace NationalInstruments.LabVIEW
             pMethList->nItems = 0;
             if (! bLoadMeths && type.IsValueType)
             {
-                pMethList->pMList = DNObjUtils.Malloc((uint)nNoOfItems * 4 + 4);
+                pMethList->pMList = DNObjUtils.Malloc(((uint)nNoOfItems + 1) * (uint)sizeof(void*));
                 AddMethod(pMethList, type.Name, type, null, 0);
             }
             else
-                pMethList->pMList = DNObjUtils.Malloc(nNoOfItems * 4);
+                pMethList->pMList = DNObjUtils.Malloc(nNoOfItems * (uint)sizeof(void*));
             for ( int i = 0; i < nNoOfItems; i = i + 1 )
             {
                 if (bLoadMeths)

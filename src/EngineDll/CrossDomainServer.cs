@@ -94,75 +94,75 @@ using System.Drawing;
          m_dGetCLRVersion = uGetCLRversion; 
 
          pSetup->DNGetCLRVersion
-            = (int)GetFunctionPointerForDelegate( uGetCLRversion ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( uGetCLRversion ).ToPointer();
 
          dFreeCLRVersion uFreeCLRVersion = new dFreeCLRVersion(DNFreeCLRVersion); 
          m_dFreeCLRVersion = uFreeCLRVersion; 
 
          pSetup->DNFreeCLRVersion
-            = (int)GetFunctionPointerForDelegate( uFreeCLRVersion ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( uFreeCLRVersion ).ToPointer();
 
          dListAssembliesInGAC ulAssemblyListGAC = new dListAssembliesInGAC(DNListAssembliesInGAC); 
          m_dListAssembliesInGAC = ulAssemblyListGAC; 
 
          pSetup->DNListAssembliesInGAC
-            = (int)GetFunctionPointerForDelegate( ulAssemblyListGAC ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ulAssemblyListGAC ).ToPointer();
 
          dListAllLoadedAssemblies ulLoadedAssemblies 
             = new dListAllLoadedAssemblies(DNListAllLoadedAssemblies); 
          m_dListAllLoadedAssemblies = ulLoadedAssemblies; 
 
          pSetup->DNListAllLoadedAssemblies
-            = (int)GetFunctionPointerForDelegate( ulLoadedAssemblies ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ulLoadedAssemblies ).ToPointer();
 
          dGetReferencedAssemblies ugetReferencedAssemblies
             = new dGetReferencedAssemblies(DNGetReferencedAssemblies); 
          m_dGetReferencedAssemblies = ugetReferencedAssemblies; 
 
          pSetup->DNGetReferencedAssemblies
-            = (int)GetFunctionPointerForDelegate( ugetReferencedAssemblies ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ugetReferencedAssemblies ).ToPointer();
 
          dFreeAssemblyList ufreeAssemblyList
             = new dFreeAssemblyList(DNFreeAssemblyList); 
          m_dFreeAssemblyList = ufreeAssemblyList; 
 
          pSetup->DNFreeAssemblyList
-            = (int)GetFunctionPointerForDelegate( ufreeAssemblyList ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeAssemblyList ).ToPointer();
 
          dFreeAssemblyInfoForDisplayList ufreeAssemDisplayList
             = new dFreeAssemblyInfoForDisplayList(DNFreeAssemblyInfoForDisplayList);
          m_dFreeAssemblyInfoForDisplayList = ufreeAssemDisplayList; 
 
          pSetup->DNFreeAssemblyInfoForDisplayList
-            = (int)GetFunctionPointerForDelegate( ufreeAssemDisplayList ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeAssemDisplayList ).ToPointer();
 
          dDiscoverAssembly ulDiscoverAssembly 
             = new dDiscoverAssembly(DNDiscoverAssembly); 
          m_dDiscoverAssembly = ulDiscoverAssembly; 
 
          pSetup->DNDiscoverAssembly
-            = (int)GetFunctionPointerForDelegate( ulDiscoverAssembly ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ulDiscoverAssembly ).ToPointer();
 
          dFreeAssembly ufreeAssembly
             = new dFreeAssembly(DNFreeAssembly); 
          m_dFreeAssembly = ufreeAssembly; 
 
          pSetup->DNFreeAssembly
-            = (int)GetFunctionPointerForDelegate( ufreeAssembly ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeAssembly ).ToPointer();
 
          dLookupAssemblyName ustrongName
             = new dLookupAssemblyName(DNLookupAssemblyName); 
          m_dLookupAssemblyName = ustrongName; 
 
          pSetup->DNLookupAssemblyName
-            = (int)GetFunctionPointerForDelegate( ustrongName ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ustrongName ).ToPointer();
 
          dGetClassInfo ugetClassInfo
             = new dGetClassInfo(DNGetClassInfo); 
          m_dGetClassInfo = ugetClassInfo; 
 
          pSetup->DNGetClassInfo
-            = (int)GetFunctionPointerForDelegate( ugetClassInfo ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ugetClassInfo ).ToPointer();
          
 
          dFreeLVClassInfo ufreeLVClassInfo
@@ -170,21 +170,21 @@ using System.Drawing;
          m_dFreeLVClassInfo = ufreeLVClassInfo; 
 
          pSetup->DNFreeLVClassInfo
-            = (int)GetFunctionPointerForDelegate( ufreeLVClassInfo ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVClassInfo ).ToPointer();
 
          dListClassesInAssembly ulListClassesInAssembly 
             = new dListClassesInAssembly(DNListClassesInAssembly); 
          m_dListClassesInAssembly = ulListClassesInAssembly; 
 
          pSetup->DNListClassesInAssembly
-            = (int)GetFunctionPointerForDelegate( ulListClassesInAssembly ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ulListClassesInAssembly ).ToPointer();
 
          dFreeNamespaceArray ufreeNamespaceArray
             = new dFreeNamespaceArray(DNFreeNamespaceArray); 
          m_dFreeNamespaceArray = ufreeNamespaceArray; 
 
          pSetup->DNFreeNamespaceArray
-            = (int)GetFunctionPointerForDelegate( ufreeNamespaceArray ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeNamespaceArray ).ToPointer();
 
 
 
@@ -194,14 +194,14 @@ using System.Drawing;
          m_dListMethodsInClass = ulListMethodInClass;
 
          pSetup->DNListMethodsInClass
-            = (int)GetFunctionPointerForDelegate( ulListMethodInClass ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ulListMethodInClass ).ToPointer();
 
          dFreeLVMethList ufreeLVMethList
             = new dFreeLVMethList(DNFreeLVMethList); 
          m_dFreeLVMethList = ufreeLVMethList;
 
          pSetup->DNFreeLVMethList
-            = (int)GetFunctionPointerForDelegate( ufreeLVMethList ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVMethList ).ToPointer();
 
 
 
@@ -211,7 +211,7 @@ using System.Drawing;
          m_dListPropsInClass = ulListPropsInClass; 
 
          pSetup->DNListPropsInClass
-            = (int)GetFunctionPointerForDelegate( ulListPropsInClass ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ulListPropsInClass ).ToPointer();
          
          
          dFreeLVPropList ufreeLVPropList
@@ -219,7 +219,7 @@ using System.Drawing;
          m_dFreeLVPropList = ufreeLVPropList; 
 
          pSetup->DNFreeLVPropList
-            = (int)GetFunctionPointerForDelegate( ufreeLVPropList ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVPropList ).ToPointer();
 
 
 
@@ -229,18 +229,18 @@ using System.Drawing;
          m_dListEventsInClass = ulListEventsInClass;
 
          pSetup->DNListEventsInClass
-            = (int)GetFunctionPointerForDelegate( ulListEventsInClass ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ulListEventsInClass ).ToPointer();
 
          dFreeLVEventList ufreeLVEventList
             = new dFreeLVEventList(DNFreeLVEventList); 
          m_dFreeLVEventList = ufreeLVEventList;
 
          pSetup->DNFreeLVEventList
-            = (int)GetFunctionPointerForDelegate( ufreeLVEventList ).ToPointer();
+            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVEventList ).ToPointer();
 
          dClassInheritsFrom uClassInheritsFrom = new dClassInheritsFrom(DNClassInheritsFrom);
          m_dClassInheritsFrom  = uClassInheritsFrom;
-         pSetup->DNClassInheritsFrom = (int)GetFunctionPointerForDelegate(
+         pSetup->DNClassInheritsFrom = (IntPtr)GetFunctionPointerForDelegate(
             uClassInheritsFrom
             ).ToPointer();
 
@@ -248,136 +248,136 @@ using System.Drawing;
 
          dGetIconForType uGetIconForType = new dGetIconForType(DNGetIconForType);
          m_dGetIconForType = uGetIconForType;
-         pSetup->DNGetIconForType = (int)GetFunctionPointerForDelegate(
+         pSetup->DNGetIconForType = (IntPtr)GetFunctionPointerForDelegate(
             uGetIconForType
             ).ToPointer();
 
          dGetRuntimeLicenseKey uGetRuntimeLicenseKey = new dGetRuntimeLicenseKey(DNGetRuntimeLicenseKey);
          m_dGetRuntimeLicenseKey = uGetRuntimeLicenseKey;
-         pSetup->DNGetRuntimeLicenseKey = (int)GetFunctionPointerForDelegate(
+         pSetup->DNGetRuntimeLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
             uGetRuntimeLicenseKey
             ).ToPointer();
 
          dSetRuntimeLicenseKey uSetRuntimeLicenseKey = new dSetRuntimeLicenseKey(DNSetRuntimeLicenseKey);
          m_dSetRuntimeLicenseKey = uSetRuntimeLicenseKey;
-         pSetup->DNSetRuntimeLicenseKey = (int)GetFunctionPointerForDelegate(
+         pSetup->DNSetRuntimeLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
             uSetRuntimeLicenseKey
             ).ToPointer();
 
         dCreateInstanceInDomain uCreateInstanceInDomain = new dCreateInstanceInDomain(DNCreateInstanceInDomain);
         m_dCreateInstanceInDomain = uCreateInstanceInDomain;
-        pSetup->DNCreateInstanceInDomain = (int)GetFunctionPointerForDelegate(
+        pSetup->DNCreateInstanceInDomain = (IntPtr)GetFunctionPointerForDelegate(
            uCreateInstanceInDomain
            ).ToPointer();
 
         dCreateInstanceInDomainNew uCreateInstanceInDomainNew = new dCreateInstanceInDomainNew(DNCreateInstanceInDomainNew);
         m_dCreateInstanceInDomainNew = uCreateInstanceInDomainNew;
-        pSetup->DNCreateInstanceInDomainNew = (int)GetFunctionPointerForDelegate(
+        pSetup->DNCreateInstanceInDomainNew = (IntPtr)GetFunctionPointerForDelegate(
            uCreateInstanceInDomainNew
            ).ToPointer();
 
         dPropNodeSetGet uPropNodeSetGet = new dPropNodeSetGet(DNPropNodeSetGet);
         m_dPropNodeSetGet = uPropNodeSetGet;
-        pSetup->DNPropNodeSetGet = (int)GetFunctionPointerForDelegate(
+        pSetup->DNPropNodeSetGet = (IntPtr)GetFunctionPointerForDelegate(
            uPropNodeSetGet
            ).ToPointer();
 
          dInvokeMethod uInvokeMethod = new dInvokeMethod(DNInvokeMethod);
          m_dInvokeMethod = uInvokeMethod;
-         pSetup->DNInvokeMethod = (int)GetFunctionPointerForDelegate(
+         pSetup->DNInvokeMethod = (IntPtr)GetFunctionPointerForDelegate(
             uInvokeMethod
             ).ToPointer();
 
 
         dRegisterEvent uRegisterEvent = new dRegisterEvent(DNRegisterEvent);
         m_dRegisterEvent = uRegisterEvent;
-        pSetup->DNRegisterEvent = (int)GetFunctionPointerForDelegate(
+        pSetup->DNRegisterEvent = (IntPtr)GetFunctionPointerForDelegate(
            uRegisterEvent
             ).ToPointer();
 
 
          dGetTypeInfoForObject uGetTypeInfoForObject = new dGetTypeInfoForObject(DNGetTypeInfoForObject);
          m_dGetTypeInfoForObject = uGetTypeInfoForObject;
-         pSetup->DNGetTypeInfoForObject = (int)GetFunctionPointerForDelegate(
+         pSetup->DNGetTypeInfoForObject = (IntPtr)GetFunctionPointerForDelegate(
             uGetTypeInfoForObject
             ).ToPointer();
 
 
          dFreeLVTypeInfo uFreeLVTypeInfo = new dFreeLVTypeInfo(DNFreeLVTypeInfo);
          m_dFreeLVTypeInfo = uFreeLVTypeInfo;
-         pSetup->DNFreeLVTypeInfo = (int)GetFunctionPointerForDelegate(
+         pSetup->DNFreeLVTypeInfo = (IntPtr)GetFunctionPointerForDelegate(
             uFreeLVTypeInfo
             ).ToPointer();
 
 
          dGetIUnknownForObject uGetIUnknownForObject = new dGetIUnknownForObject(DNGetIUnknownForObject);
          m_dGetIUnknownForObject = uGetIUnknownForObject;
-         pSetup->DNGetIUnknownForObject = (int)GetFunctionPointerForDelegate(
+         pSetup->DNGetIUnknownForObject = (IntPtr)GetFunctionPointerForDelegate(
             uGetIUnknownForObject
             ).ToPointer();
 
 
          dGetObjectForIUnknown uGetObjectForIUnknown = new dGetObjectForIUnknown(DNGetObjectForIUnknown);
          m_dGetObjectForIUnknown  = uGetObjectForIUnknown;
-         pSetup->DNGetObjectForIUnknown  = (int)GetFunctionPointerForDelegate(
+         pSetup->DNGetObjectForIUnknown  = (IntPtr)GetFunctionPointerForDelegate(
             uGetObjectForIUnknown
             ).ToPointer();
 
 
          dConvertToDNType uConvertToDNType = new dConvertToDNType(DNConvertToDNType);
          m_dConvertToDNType = uConvertToDNType;
-         pSetup->DNConvertToDNType = (int)GetFunctionPointerForDelegate(
+         pSetup->DNConvertToDNType = (IntPtr)GetFunctionPointerForDelegate(
             uConvertToDNType
             ).ToPointer();
 
 
          dConvertToLVType uConvertToLVType = new dConvertToLVType(DNConvertToLVType);
          m_dConvertToLVType = uConvertToLVType;
-         pSetup->DNConvertToLVType = (int)GetFunctionPointerForDelegate(
+         pSetup->DNConvertToLVType = (IntPtr)GetFunctionPointerForDelegate(
             uConvertToLVType
             ).ToPointer();
 
          dIsDownCastOK uIsDownCastOK = new dIsDownCastOK(DNIsDownCastOK);
          m_dIsDownCastOK = uIsDownCastOK;
-         pSetup->DNIsDownCastOK = (int)GetFunctionPointerForDelegate(
+         pSetup->DNIsDownCastOK = (IntPtr)GetFunctionPointerForDelegate(
             uIsDownCastOK
             ).ToPointer();
 
          dCloseInstance uCloseInstance = new dCloseInstance(DNCloseInstance);
          m_dCloseInstance = uCloseInstance;
-         pSetup->DNCloseObject = (int)GetFunctionPointerForDelegate(
+         pSetup->DNCloseObject = (IntPtr)GetFunctionPointerForDelegate(
             uCloseInstance
             ).ToPointer();
 
          // License Context   
          dCreateLicenseContext uCreateLicenseContext = new dCreateLicenseContext(DNCreateLicenseContext);
          m_dCreateLicenseContext = uCreateLicenseContext;
-         pSetup->DNCreateLicenseContext = (int)GetFunctionPointerForDelegate(
+         pSetup->DNCreateLicenseContext = (IntPtr)GetFunctionPointerForDelegate(
             uCreateLicenseContext
             ).ToPointer();
 
 
          dDestroyLicenseContext uDestroyLicenseContext = new dDestroyLicenseContext(DNDestroyLicenseContext);
          m_dDestroyLicenseContext = uDestroyLicenseContext;
-         pSetup->DNDestroyLicenseContext = (int)GetFunctionPointerForDelegate(
+         pSetup->DNDestroyLicenseContext = (IntPtr)GetFunctionPointerForDelegate(
             uDestroyLicenseContext
             ).ToPointer();
 
          dGetSavedLicenseKey uGetSavedLicenseKey = new dGetSavedLicenseKey(DNGetSavedLicenseKey);
          m_dGetSavedLicenseKey = uGetSavedLicenseKey;
-         pSetup->DNGetSavedLicenseKey = (int)GetFunctionPointerForDelegate(
+         pSetup->DNGetSavedLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
             uGetSavedLicenseKey
             ).ToPointer();
 
          dSetSavedLicenseKey uSetSavedLicenseKey = new dSetSavedLicenseKey(DNSetSavedLicenseKey);
          m_dSetSavedLicenseKey = uSetSavedLicenseKey;
-         pSetup->DNSetSavedLicenseKey = (int)GetFunctionPointerForDelegate(
+         pSetup->DNSetSavedLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
             uSetSavedLicenseKey
             ).ToPointer();
 
         dSetAssemblyResolvePaths uSetAssemblyResolvePaths = new dSetAssemblyResolvePaths(DNSetAssemblyResolvePaths);
         m_dSetAssemblyResolvePaths = uSetAssemblyResolvePaths;
-        pSetup->DNSetAssemblyResolvePaths = (int)GetFunctionPointerForDelegate(
+        pSetup->DNSetAssemblyResolvePaths = (IntPtr)GetFunctionPointerForDelegate(
             uSetAssemblyResolvePaths
             ).ToPointer();
          }
@@ -703,7 +703,7 @@ using System.Drawing;
       unsafe delegate int dFreeAssembly ( LVAssembly * pAssembly );
 
       // Key Discovery
-      unsafe delegate int dLookupAssemblyName ( [In] char * absolutePath, [In, Out] char ** ppFullName, LStr *** errStrOut );
+      unsafe delegate int dLookupAssemblyName ( [In] char * absolutePath, char ** ppFullName, LStr *** errStrOut );
 
 
       // Class Info / Navigation
@@ -732,7 +732,7 @@ using System.Drawing;
 
       // Class Reflection
       unsafe delegate int dClassInheritsFrom ([In]LVAssembly * childAssembly, [In]char * childTypeName, 
-         [In]LVAssembly * parentAssembly, [In]char * parentTypeName, [Out] int * retval);
+         [In]LVAssembly * parentAssembly, [In]char * parentTypeName, int * retval);
 
 
       // Icon Stuff
@@ -742,7 +742,7 @@ using System.Drawing;
 
       // Shared License Key Editing
       unsafe delegate int dGetRuntimeLicenseKey(LVAssembly * lvAssembly, 
-         [In]char * typeName,  [In, Out] char ** pbstrLicenseKey, LStr *** errStrOut);
+         [In]char * typeName,  char ** pbstrLicenseKey, LStr *** errStrOut);
 
       unsafe delegate int dSetRuntimeLicenseKey(LVAssembly * lvAssembly, 
          [In]char * typeName, [In] char * bstrLicenseKey, LStr *** errStrOut);
@@ -767,7 +767,7 @@ using System.Drawing;
          [In]IlvTypeDescriptor** tdrArr, LStr *** errStrOut);
 
       //render claster prop node list
-      unsafe delegate int dPropNodeSetGet(int objectId, int invokeType, [In, Out]byte** LVData,
+      unsafe delegate int dPropNodeSetGet(int objectId, int invokeType, byte** LVData,
          int* isRead, int* isFieldArr, int numProplists, [In]int* listCount, [In]char** wcharArr,
          [In]IlvTypeDescriptor** tdrArr, LStr *** errStrOut);
 
@@ -809,7 +809,7 @@ using System.Drawing;
 
 
       // License Context Management
-      unsafe delegate int dCreateLicenseContext([In, Out]int * licenseContext, int usageMode,
+      unsafe delegate int dCreateLicenseContext(int * licenseContext, int usageMode,
          LStr *** errStrOut);
 
       unsafe delegate int dDestroyLicenseContext(int licenseContext,
@@ -817,7 +817,7 @@ using System.Drawing;
 
 
       unsafe delegate int dGetSavedLicenseKey(int licenseContext, LVAssembly * lvAssembly,
-         [In] char* typeName, [In, Out] char** bstrLicenseKey, LStr *** errStrOut);
+         [In] char* typeName, char** bstrLicenseKey, LStr *** errStrOut);
 
       unsafe delegate int dSetSavedLicenseKey(int licenseContext, LVAssembly * lvAssembly,
          [In] char * typeName, [In] char * bstrLicenseKey, LStr *** errStrOut);
@@ -839,7 +839,7 @@ using System.Drawing;
       //  Object Freeing
       unsafe int DNFreeCLRVersion([In] char ** CLRVersion)
          {
-         DNObjUtils.FreeUnicodeString((int) (*CLRVersion));
+         DNObjUtils.FreeUnicodeString(*CLRVersion);
          *CLRVersion= null;
 
          return (int)eDotNetLVErrors.Success;
@@ -1485,10 +1485,9 @@ using System.Drawing;
 
             for (int p=0; p<numParams;++p)
                {
-               int byPos = p * sizeof(int);
-               ObjectId newId = new ObjectId( *((int *)((int)paramDataArray + byPos)));
+               ObjectId newId = new ObjectId(paramDataArray[p]);
                Params[p] = newId;
-               paramFlag[p] = *((int *)((int)paramFlagArray + byPos));
+               paramFlag[p] = paramFlagArray[p];
                }
 
             LVLicenseContext pLicenseContext = null;
@@ -1509,7 +1508,7 @@ using System.Drawing;
             // Write IN/OUT Params Back
             for (int p=0; p<numParams;++p)
                {
-               *((int *)((int)paramDataArray+(p*sizeof(int)))) = Params[p].ToNative();
+               paramDataArray[p] = Params[p].ToNative();
                }
             }
          catch (System.Exception e)
@@ -1537,9 +1536,9 @@ using System.Drawing;
          try
             {
             Type type;
-            type = GetType(new String (*((char **)((int)wcharArr + 0 * sizeof(int)))), 
-               new String (*((char **)((int)wcharArr + 1 * sizeof(int)))), 
-               new String (*((char **)((int)wcharArr + 2 * sizeof(int)))));
+            type = GetType(new String (wcharArr[0]), 
+               new String (wcharArr[1]), 
+               new String (wcharArr[2]));
 
             ObjectId instance = new ObjectId();
             if (classInstance != null)
@@ -1563,19 +1562,18 @@ using System.Drawing;
             int totalIn = (numParams + 1) * 3;
             for (int i=3, j=0; i<totalIn; i+=3, ++j)
                {
-               char** pWchrAry = (char **)((int)wcharArr + i * sizeof(int));
-               typesAry[j] = GetType(new String (*((char **)((int)pWchrAry + 0 * sizeof(int)))), 
-                  new String (*((char **)((int)pWchrAry + 1 * sizeof(int)))), 
-                  new String (*((char **)((int)wcharArr + (i+2) * sizeof(int)))));
+               char** pWchrAry = wcharArr + i;
+               typesAry[j] = GetType(new String (pWchrAry[0]), 
+                  new String (pWchrAry[1]), 
+                  new String (wcharArr[i+2]));
 
                }
 
             for (int p=0; p<numParams;++p)
                {
-               int byPos = p * sizeof(int);
-               paramFlag[p] = *((int *)((int)paramFlagArray + byPos));
-               DNConvertToDNType((*(void **)((int)LVData + byPos)), 
-                  (IlvTypeDescriptor *) *((int *)((int)tdrArr + byPos)), 
+               paramFlag[p] = paramFlagArray[p];
+               DNConvertToDNType(LVData[p], 
+                  tdrArr[p], 
                   typesAry[p], ref Params[p]);
 
                int flags = paramFlag[p];
@@ -1597,9 +1595,8 @@ using System.Drawing;
                {
                if ((paramFlag[p] & (int)eParamflags.PARAMFLAG_FOUT) != 0)
                   {
-                  int byPos = p * sizeof(int);
-                  DNConvertToLVType(Params[p], (void *)*((int *)((int)LVData+(byPos))), 
-                     (IlvTypeDescriptor *)*((int *)((int)tdrArr+(byPos))));
+                  DNConvertToLVType(Params[p], LVData[p], 
+                     tdrArr[p]);
                   }
                }
             }
@@ -1638,7 +1635,7 @@ using System.Drawing;
             ObjectId invokingObject = new ObjectId (objectId);
             object invokingObjectObject = invokingObject.Target;
 
-            IntPtr typePtr = new IntPtr(*(int *)td);
+            IntPtr typePtr = new IntPtr(*td);
 
             bool getPropBool = (getProp != 0);
 
@@ -1721,39 +1718,38 @@ using System.Drawing;
             object[] Params = new object[numParams];
             int[] paramFlag = new int[numParams];
 
-            char** pWcharArr = (char **)((int)wcharArr+(0*sizeof(int)));
+            char** pWcharArr = wcharArr + 0;
 
-            Type invokingType = GetType(new String (*((char **)((int)pWcharArr + 0 * sizeof(int)))), 
-               new String (*((char **)((int)pWcharArr + 1 * sizeof(int)))), 
-               new String (*((char **)((int)pWcharArr + 2 * sizeof(int)))));
+            Type invokingType = GetType(new String (pWcharArr[0]), 
+               new String (pWcharArr[1]), 
+               new String (pWcharArr[2]));
             object invokingObject = (new ObjectId (objectId)).Target;
 
             if (nProps != 0)
                {
-               GetDottedProp(ref invokingType, ref invokingObject, nProps, (char **)((int)propArr+(3*sizeof(int))),
-                  invokeType, isField, (IlvTypeDescriptor **) ((int)tdrArr+(3*sizeof(int))));
+               GetDottedProp(ref invokingType, ref invokingObject, nProps, propArr + 3,
+                  invokeType, isField, tdrArr + 3);
                
                // We've evaluated all the special goofiness for specified dotted typing from LV
                // Property Nodes, so just make the invoke he normal way
                invokeType = 0;
                }
 
-            pWcharArr = (char **)((int)wcharArr+((0+1)*3)*sizeof(int));
+            pWcharArr = wcharArr + (0+1)*3;
             int totalIn = (numParams) * 3;
             for (int i=0, j=0; i<totalIn; i+=3, ++j)
                {
-               char** ptrToWchrArr = (char **)((int)pWcharArr + i * sizeof(int));
-               typesAry[j] = GetType(new String (*((char **)((int)ptrToWchrArr + 0 * sizeof(int)))), 
-                  new String (*((char **)((int)ptrToWchrArr + 1 * sizeof(int)))), 
-                  new String (*((char **)((int)pWcharArr + (i+2) * sizeof(int)))));
+               char** ptrToWchrArr = pWcharArr + i;
+               typesAry[j] = GetType(new String (ptrToWchrArr[0]), 
+                  new String (ptrToWchrArr[1]), 
+                  new String (pWcharArr[i+2]));
                }
 
             for (int p=0; p<numParams;++p)
                {
-               int byPos = p * sizeof(int);
-               paramFlag[p] = *((int *)((int)paramFlagArray + byPos));
-               DNConvertToDNType((*(void **)((int)LVData + byPos)), 
-                  (IlvTypeDescriptor *) *((int *)((int)tdrArr + byPos)), 
+               paramFlag[p] = paramFlagArray[p];
+               DNConvertToDNType(LVData[p], 
+                  tdrArr[p], 
                   typesAry[p], ref Params[p]);
 
                if (p > 0)
@@ -1776,11 +1772,10 @@ using System.Drawing;
 
             for (int p=0; p<numParams;++p)
                {
-               int byPos = p * sizeof(int);
                if ((paramFlag[p] & (int)eParamflags.PARAMFLAG_FOUT) != 0)
                   {
-                  DNConvertToLVType(Params[p], (void *)*((int *)((int)LVData+(byPos))), 
-                     (IlvTypeDescriptor *)*((int *)((int)tdrArr+(byPos))));
+                  DNConvertToLVType(Params[p], LVData[p], 
+                     tdrArr[p]);
                   }
                }
             }
@@ -1805,24 +1800,24 @@ using System.Drawing;
 
          for (i = 0; i < nProps; ++i)
             {
-            Type propType = GetType(new String (*((char **)((int)propArr+1*sizeof(int)))),
-               new String (*((char **)((int)propArr+2*sizeof(int)))),
-               new String (*((char **)((int)propArr+3*sizeof(int)))));
+            Type propType = GetType(new String (propArr[1]),
+               new String (propArr[2]),
+               new String (propArr[3]));
 
-            if (*((int *)((int)isField+(i*sizeof(int)))) != 0)
+            if (isField[i] != 0)
                {
                m_runtime.GetSetField(invokeType,
                   invokingType, invokingObject, 
-                  new String (*((char **)((int)propArr+0*sizeof(int)))),
+                  new String (propArr[0]),
                   true, ref param);
                }
             else
                {
-               IntPtr typePtr = new IntPtr(*(int *)td);
+               IntPtr typePtr = new IntPtr(*td);
 
                m_runtime.InvokeProperty(invokeType,
                   invokingType, invokingObject, 
-                  new String (*((char **)((int)propArr+0*sizeof(int)))),
+                  new String (propArr[0]),
                   propType, true, ref param, typePtr);
                }
 
@@ -2143,7 +2138,7 @@ using System.Drawing;
 
          try
             {
-            LVLicenseContext lvLicenseContext = new LVLicenseContext(usageMode == 0);
+            LVLicenseContext lvLicenseContext = new LVLicenseContext((LicenseUsageMode)usageMode);
             ObjectId licenseContextId = new ObjectId(lvLicenseContext);
 
             if (licenseContext != null)

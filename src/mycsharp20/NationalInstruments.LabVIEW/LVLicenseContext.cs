@@ -48,10 +48,6 @@ namespace NationalInstruments.LabVIEW
        	 	{
 				return m_usageMode;
         	}
-        	set
-        	{
-				m_usageMode = value;
-        	}
     	}
 	}
 }

@@ -28,5 +28,35 @@ namespace NationalInstruments.LabVIEW
 				Monitor.Exit(m_lock);
 			}
 		}
+
+		// The ISynchronizeInvoke stored for the object while its weak handle still holds it, else null.
+		public ISynchronizeInvoke LookupControl(Object key)
+		{
+			Monitor.Enter(m_lock);
+			try {
+				Object gcHandle = m_syncInvokeTable[key];
+				if (gcHandle == null)
+					return null;
+				return ((GCHandle)gcHandle).Target as ISynchronizeInvoke;
+			}
+			finally {
+				Monitor.Exit(m_lock);
+			}
+		}
+
+		public void RemoveControl(Object key)
+		{
+			Monitor.Enter(m_lock);
+			try {
+				Object gcHandle = m_syncInvokeTable[key];
+				if (gcHandle != null) {
+					((GCHandle)gcHandle).Free();
+					m_syncInvokeTable.Remove(key);
+				}
+			}
+			finally {
+				Monitor.Exit(m_lock);
+			}
+		}
 	}
 }

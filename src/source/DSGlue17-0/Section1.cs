@@ -325,6 +325,32 @@ namespace NationalInstruments.LabVIEW
 			return sb.ToString ();
 		}
 
+		/// <summary>
+		/// The DN error for any exception: a DN error as itself, a TargetInvocationException
+		/// by its inner exception, anything else wrapped with its message
+		/// </summary>
+		public static DNError DNErrorFromException (System.Exception e)
+		{
+			while (e is System.Reflection.TargetInvocationException && e.InnerException != null)
+				e = e.InnerException;
+
+			DNError dnErr = e as DNError;
+			if (dnErr == null)
+				dnErr = new DNError (e.Message, e);
+			return dnErr;
+		}
+
+		/// <summary>
+		/// Puts the error's text into a LabVIEW string handle at *errStrOut (when given)
+		/// and returns the error's code
+		/// </summary>
+		public static unsafe Int32 ExtractErrorMsg (DNError dnErr, LStr*** errStrOut)
+		{
+			if (errStrOut != null)
+				LVConvert.ToLStrHandle (dnErr.ToString (), errStrOut);
+			return dnErr.ErrorCode;
+		}
+
 		#region private variables
 
 		private Int32 m_err;
@@ -364,6 +390,24 @@ namespace NationalInstruments.LabVIEW
 		public ObjectId (IntPtr reference)
 		{
 			m_ref = reference;
+		}
+
+		/// <summary>
+		/// Constructs a reference from the handle value that LabVIEW holds
+		/// </summary>
+		public ObjectId (Int32 reference)
+		{
+			m_ref = new IntPtr (reference);
+		}
+
+		/// <summary>
+		/// Releases the reference: frees the handle
+		/// </summary>
+		public void Finalize ()
+		{
+			if (m_ref != System.IntPtr.Zero)
+				((GCHandle) m_ref).Free ();
+			m_ref = System.IntPtr.Zero;
 		}
 
 		public bool IsNull

@@ -83,61 +83,61 @@ namespace NationalInstruments.LabVIEW
 		{
 			if (pTypeInfo != null)
 			{
-				UInt32 pPtr;
+				LVEnumInfo* pPtr;
 	
-				UInt32 freeThis = (UInt32) pTypeInfo->TypeName;
+				void* freeThis = pTypeInfo->TypeName;
 
-				if (freeThis != 0)
+				if (freeThis != null)
 				{
 					System.IntPtr dummy1 = new System.IntPtr (freeThis);
 					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
-					pTypeInfo->TypeName = 0;
+					pTypeInfo->TypeName = null;
 				}
 				
-				freeThis = (UInt32) pTypeInfo->SupportData;
-				if (freeThis != 0)
+				freeThis = pTypeInfo->SupportData;
+				if (freeThis != null)
 				{
 					System.IntPtr dummy1 = new System.IntPtr (freeThis);
 					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
-					pTypeInfo->SupportData = 0;
+					pTypeInfo->SupportData = null;
 				}
 
-				freeThis = (UInt32) pTypeInfo->AssemblyName;
-				if (freeThis != 0)
+				freeThis = (void*) pTypeInfo->AssemblyName;
+				if (freeThis != null)
 				{
 					System.IntPtr dummy1 = new System.IntPtr (freeThis);
 					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
 					pTypeInfo->AssemblyName = System.IntPtr.Zero;
 				}
 
-				freeThis = (UInt32) pTypeInfo->FieldInfo;
-				if (freeThis != 0)
+				freeThis = (void*) pTypeInfo->FieldInfo;
+				if (freeThis != null)
 				{
 					System.IntPtr dummy1 = new System.IntPtr (freeThis);
 					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
 					pTypeInfo->FieldInfo = System.IntPtr.Zero;
 				}
 
-				freeThis = (UInt32)pTypeInfo->ValueA;
-				if (freeThis != 0) 
+				freeThis = (void*) pTypeInfo->ValueA;
+				if (freeThis != null) 
 				{
 					System.IntPtr dummy1 = new System.IntPtr (freeThis);
 					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
 					pTypeInfo->ValueA = System.IntPtr.Zero;
 				}
 
-				freeThis = (UInt32)pTypeInfo->ValueB;
-				if (freeThis != 0) 
+				freeThis = (void*) pTypeInfo->ValueB;
+				if (freeThis != null) 
 				{
 					System.IntPtr dummy1 = new System.IntPtr (freeThis);
 					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
 					pTypeInfo->ValueB = System.IntPtr.Zero;
 				}
 
-				pPtr = (UInt32)pTypeInfo->EnumInfo;
+				pPtr = (LVEnumInfo*)pTypeInfo->EnumInfo;
 
 
-				if (pPtr != 0)
+				if (pPtr != null)
 				{
 					FreeLVEnumInfo (pPtr);
 					pTypeInfo->EnumInfo = System.IntPtr.Zero;

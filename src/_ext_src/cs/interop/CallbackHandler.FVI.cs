@@ -218,6 +218,11 @@ namespace NationalInstruments.LabVIEW
             return dynMethod.CreateDelegate(handlerType, veppDisp);
         }
      
+        public object CallLabView(CallbackInfo info, object[] args, Type retType)
+        {
+            throw new NotImplementedException();
+        }
+
         [return:MarshalAs(UnmanagedType.U1)]
         private static bool IsVoid(Type t) {
             if (t != null)  

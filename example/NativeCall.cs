@@ -1,0 +1,24 @@
+using System;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
+
+// Calls a C function pointer (a slot of the setup) the way native code does: through
+// the pointer itself. (Mono's GetDelegateForFunctionPointer hands back the delegate
+// behind a thunk, of the server's own delegate type, instead.)
+static class NativeCall
+{
+    public static T Slot<T>(IntPtr fn) where T : class
+    {
+        var invoke = typeof(T).GetMethod("Invoke");
+        var parameters = Array.ConvertAll(invoke.GetParameters(), p => p.ParameterType);
+        var method = new DynamicMethod("call", invoke.ReturnType, parameters, typeof(NativeCall).Module, true);
+        var il = method.GetILGenerator();
+        for (int i = 0; i < parameters.Length; i++)
+            il.Emit(OpCodes.Ldarg, i);
+        il.Emit(OpCodes.Ldc_I8, fn.ToInt64());
+        il.Emit(OpCodes.Conv_I);
+        il.EmitCalli(OpCodes.Calli, CallingConvention.Cdecl, invoke.ReturnType, parameters);
+        il.Emit(OpCodes.Ret);
+        return (T)(object)method.CreateDelegate(typeof(T));
+    }
+}
