@@ -7,11 +7,13 @@ using NationalInstruments.LabVIEW;
 unsafe static class Program
 {
     delegate int CLRVersionFn(char** version);
+    delegate int AssemblyListFn(LVAssemblyList** list);
 
     static int Main()
     {
         LVAppDomainSetup* setup = (LVAppDomainSetup*)Marshal.AllocHGlobal(sizeof(LVAppDomainSetup));
         *setup = default(LVAppDomainSetup);
+        setup->bIsNewCLR = (uint)newCLRTypes.kNiNetNewCLRDomain;
 
         new CrossDomainServer().Initialize(1, (IntPtr)setup);
 
@@ -19,6 +21,11 @@ unsafe static class Program
         NativeCall.Slot<CLRVersionFn>(setup->DNGetCLRVersion)(&version);
         Console.WriteLine("CLR version: " + new string(version));
         NativeCall.Slot<CLRVersionFn>(setup->DNFreeCLRVersion)(&version);
+
+        LVAssemblyList* gac = null;
+        NativeCall.Slot<AssemblyListFn>(setup->DNListAssembliesInGAC)(&gac);
+        Console.WriteLine("Assemblies in the GAC: " + gac->NumItems);
+        NativeCall.Slot<AssemblyListFn>(setup->DNFreeAssemblyList)(&gac);
         return 0;
     }
 }

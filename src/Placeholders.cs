@@ -5,11 +5,6 @@ namespace NationalInstruments.LabVIEW
 {
     public sealed partial class DNReflect
     {
-        public static unsafe LVAssemblyList* ListGACAssemblies() { throw new NotImplementedException(); }
-        public static unsafe void FreeAssemblyList(LVAssemblyList** p) { throw new NotImplementedException(); }
-        public static unsafe LVAssemblyInfoForDisplayList* ListAllLoadedAssemblies() { throw new NotImplementedException(); }
-        public static unsafe void FreeAssemblyInfoForDisplayList(LVAssemblyInfoForDisplayList** p) { throw new NotImplementedException(); }
-        public static unsafe LVAssemblyList* GetReferencedAssemblies(Assembly a) { throw new NotImplementedException(); }
         public static unsafe void ListNameSpaces(Assembly a, int flags, LVAssemblyInfo* p) { throw new NotImplementedException(); }
         public static unsafe void FreeNamespaceArray(LVNamespaceInfo** p, int n) { throw new NotImplementedException(); }
         public static unsafe void GetClassInfoForType(Type t, LVClassInfo* p) { throw new NotImplementedException(); }
@@ -25,18 +20,11 @@ namespace NationalInstruments.LabVIEW
     }
     public sealed partial class DNObjUtils
     {
-        public static void ParseAssemblyName(string f, ref string n, ref string c, ref string k, ref string v) { throw new NotImplementedException(); }
-        public static bool AssemblyEqualsIgnoreVersion(Assembly a, string n) { throw new NotImplementedException(); }
-        public static unsafe void* Malloc(uint n) { throw new NotImplementedException(); }
-        public static unsafe void* Calloc(uint n) { throw new NotImplementedException(); }
         public static unsafe void FillTypeInfo(Type t, LVTypeInfo* p) { throw new NotImplementedException(); }
         public static unsafe void FreeLVEnumInfo(LVEnumInfo* p) { throw new NotImplementedException(); }
     }
     public partial class CrossDomainServer
     {
-        unsafe int DNDiscoverAssembly(LVAssembly* i, LVAssembly* o, int* d) { throw new NotImplementedException(); }
-        unsafe int DNSetAssemblyResolvePaths(LVAssembly** a, uint n) { throw new NotImplementedException(); }
-        void RegisterForDotNetRemoting() { throw new NotImplementedException(); }
         unsafe int DNPropNodeSetGet(int objectId, int invokeType, byte** LVData, int* isRead, int* isFieldArr, int numProplists, int* listCount, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut) { throw new NotImplementedException(); }
     }
     partial class LVConvert

@@ -1,4 +1,7 @@
 using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using Microsoft.CSharp;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using NationalInstruments.LabVIEW;
@@ -15,7 +18,26 @@ namespace NationalInstruments.LabVIEW.Tests
         {
             Setup = (LVAppDomainSetup*)Marshal.AllocHGlobal(sizeof(LVAppDomainSetup));
             *Setup = default(LVAppDomainSetup);
+            // A new CLR domain, with one resolve path: an assembly outside the probing path.
+            Setup->bIsNewCLR = (uint)newCLRTypes.kNiNetNewCLRDomain;
+            Setup->numberOfAssemblies = 1;
+            Setup->assemblyArray = Asm(SetupLibName, Compile("SetupLib", "1.0.0.0"));
             new CrossDomainServer().Initialize(1, (IntPtr)Setup);
+        }
+
+        public const string SetupLibName = "SetupLib, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
+
+        // Compiles a small assembly into a folder of its own, outside the probing path.
+        public static string Compile(string name, string version, string source = "")
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lvtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var parameters = new CompilerParameters { OutputAssembly = Path.Combine(dir, name + ".dll") };
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+                "[assembly: System.Reflection.AssemblyVersion(\"" + version + "\")] public class " + name + "Type {} " + source);
+            if (result.Errors.HasErrors)
+                throw new InvalidOperationException(result.Errors[0].ToString());
+            return parameters.OutputAssembly;
         }
 
         public static T Slot<T>(IntPtr fn) where T : class
@@ -65,6 +87,13 @@ namespace NationalInstruments.LabVIEW.Tests
         [DllImport("lvrt.dll")]
         public static extern void* DSNewHandle(UIntPtr size);
 
+        public delegate int ListGACFn(LVAssemblyList** list);
+        public delegate int ListLoadedFn(LVAssemblyInfoForDisplayList** list);
+        public delegate int ReferencedFn(LVAssembly* asm, LVAssemblyList** list);
+        public delegate int DiscoverFn(LVAssembly* asmIn, LVAssembly* asmOut, int* isDifferent);
+        public delegate int FreeAssemblyFn(LVAssembly* asm);
+        public delegate int ResolvePathsFn(LVAssembly** array, uint size);
+        public delegate int LookupNameFn(char* path, char** fullName, LStr*** errStrOut);
         public delegate int CLRVersionFn(char** version);
         public delegate int IsDownCastOKFn(int objectId, LVAssembly* asm, char* typeName, int* isOK, LStr*** errStrOut);
         public delegate int CloseInstanceFn(int instance, int removeObjFromSyncInvokeTable);

@@ -8,6 +8,6 @@ namespace Fusion
 	internal sealed class FusionFunctions 
 	{	
 		[DllImport("fusion.dll")]
-		public static extern int CreateAssemblyEnum(ref IAssemblyEnum ppEnum, IntPtr pUnkReserved, IAssemblyName pName, AssemblyCacheFlags flags, IntPtr pvReserved);
+		public static extern int CreateAssemblyEnum([In, Out] ref IAssemblyEnum ppEnum, IntPtr pUnkReserved, IAssemblyName pName, AssemblyCacheFlags flags, IntPtr pvReserved);
 	}
 }

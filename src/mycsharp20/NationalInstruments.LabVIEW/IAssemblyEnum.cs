@@ -12,7 +12,7 @@ namespace NationalInstruments.LabVIEW
         [PreserveSig]
         int GetNextAssembly(
 			IntPtr pvReserved,
-			ref IAssemblyName ppName,
+			[In, Out] ref IAssemblyName ppName,
 			int flags);
         
 		[PreserveSig]

@@ -20,7 +20,7 @@ namespace NationalInstruments.LabVIEW
 		int Finalize();
 
 		[PreserveSig]
-		int GetDisplayName(StringBuilder pDisplayName, ref int pccDisplayName, int displayFlags);
+		int GetDisplayName([MarshalAs(UnmanagedType.LPWStr)] StringBuilder pDisplayName, ref int pccDisplayName, int displayFlags);
 
 		[PreserveSig]
 		int Reserved(ref Guid guid,

@@ -66,6 +66,36 @@ namespace NationalInstruments.LabVIEW
 			return assemblyPath;
 		}
 
+		/// <summary>
+		/// Splits a full assembly name into its name, culture, public key token and version
+		/// </summary>
+		static public void ParseAssemblyName (string fullName, ref string name, ref string culture,
+			ref string publicKeyToken, ref string version)
+		{
+			AssemblyName assemblyName = new AssemblyName (fullName);
+			name = assemblyName.Name;
+			culture = (assemblyName.CultureName == null || assemblyName.CultureName.Length == 0) ? "neutral" : assemblyName.CultureName;
+			publicKeyToken = BytesToHexString (assemblyName.GetPublicKeyToken ());
+			version = (assemblyName.Version != null) ? assemblyName.Version.ToString () : null;
+		}
+
+		/// <summary>
+		/// Whether the assembly has the given name, culture and public key token, whatever the version
+		/// </summary>
+		[return: MarshalAs (UnmanagedType.U1)]
+		static public bool AssemblyEqualsIgnoreVersion (Assembly assembly, string assemblyName)
+		{
+			if (assemblyName == null)
+				return false;
+
+			string name = null, culture = null, publicKeyToken = null, version = null;
+			string otherName = null, otherCulture = null, otherPublicKeyToken = null;
+			ParseAssemblyName (assembly.FullName, ref name, ref culture, ref publicKeyToken, ref version);
+			ParseAssemblyName (assemblyName, ref otherName, ref otherCulture, ref otherPublicKeyToken, ref version);
+			return string.Compare (name, otherName, true) == 0 && string.Compare (culture, otherCulture, true) == 0 &&
+				string.Compare (publicKeyToken, otherPublicKeyToken, true) == 0;
+		}
+
 		[return: MarshalAs (UnmanagedType.U1)]
 		static public bool TypeEqualsIgnoreVersion (Type full, string typeName, string assemblyName)
 		{
@@ -175,6 +205,25 @@ namespace NationalInstruments.LabVIEW
 			if (arg != null)
 				Module1.free (arg);
 		}
+		/// <summary>
+		/// C runtime blocks, freed with Free.
+		/// </summary>
+		static public unsafe void* Malloc (uint size)
+		{
+			void* p = Module1.malloc (new UIntPtr (size));
+			if (p == null && size != 0)
+				throw new OutOfMemoryException ();
+			return p;
+		}
+
+		static public unsafe void* Calloc (uint size)
+		{
+			void* p = Module1.calloc (new UIntPtr (size), new UIntPtr (1));
+			if (p == null && size != 0)
+				throw new OutOfMemoryException ();
+			return p;
+		}
+
 		static public void HFree (System.IntPtr arg)
 		{
 			System.IntPtr null1 = new System.IntPtr(0);
