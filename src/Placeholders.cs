@@ -5,23 +5,9 @@ namespace NationalInstruments.LabVIEW
 {
     public sealed partial class DNReflect
     {
-        public static unsafe void ListNameSpaces(Assembly a, int flags, LVAssemblyInfo* p) { throw new NotImplementedException(); }
-        public static unsafe void FreeNamespaceArray(LVNamespaceInfo** p, int n) { throw new NotImplementedException(); }
-        public static unsafe void GetClassInfoForType(Type t, LVClassInfo* p) { throw new NotImplementedException(); }
-        public static unsafe void FreeClassInfo(LVClassInfo* p) { throw new NotImplementedException(); }
-        public static unsafe void ListMethodsInClass(Type t, LVMethList** p, bool b) { throw new NotImplementedException(); }
-        public static unsafe void FreeMethodList(LVMethList* p) { throw new NotImplementedException(); }
-        private static unsafe void AddMethod(LVMethList* p, string name, Type r, ParameterInfo[] ps, int flags) { throw new NotImplementedException(); }
-        private static bool IsGeneric(MethodBase m) { throw new NotImplementedException(); }
-        public static unsafe void ListPropsInClass(Type t, LVPropList** p) { throw new NotImplementedException(); }
-        public static unsafe void FreePropertyList(LVPropList* p) { throw new NotImplementedException(); }
-        public static unsafe void ListEventsInClass(Type t, LVEventList** p) { throw new NotImplementedException(); }
-        public static unsafe void FreeEventList(LVEventList* p) { throw new NotImplementedException(); }
     }
     public sealed partial class DNObjUtils
     {
-        public static unsafe void FillTypeInfo(Type t, LVTypeInfo* p) { throw new NotImplementedException(); }
-        public static unsafe void FreeLVEnumInfo(LVEnumInfo* p) { throw new NotImplementedException(); }
     }
     public partial class CrossDomainServer
     {

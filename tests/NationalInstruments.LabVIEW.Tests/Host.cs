@@ -28,11 +28,13 @@ namespace NationalInstruments.LabVIEW.Tests
         public const string SetupLibName = "SetupLib, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null";
 
         // Compiles a small assembly into a folder of its own, outside the probing path.
-        public static string Compile(string name, string version, string source = "")
+        public static string Compile(string name, string version, string source = "", string resource = null)
         {
             string dir = Path.Combine(Path.GetTempPath(), "lvtest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            var parameters = new CompilerParameters { OutputAssembly = Path.Combine(dir, name + ".dll") };
+            var parameters = new CompilerParameters(new[] { "System.dll", "System.Drawing.dll" }, Path.Combine(dir, name + ".dll"));
+            if (resource != null)
+                parameters.EmbeddedResources.Add(resource);
             var result = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
                 "[assembly: System.Reflection.AssemblyVersion(\"" + version + "\")] public class " + name + "Type {} " + source);
             if (result.Errors.HasErrors)
@@ -94,6 +96,20 @@ namespace NationalInstruments.LabVIEW.Tests
         public delegate int FreeAssemblyFn(LVAssembly* asm);
         public delegate int ResolvePathsFn(LVAssembly** array, uint size);
         public delegate int LookupNameFn(char* path, char** fullName, LStr*** errStrOut);
+        public delegate int ListClassesFn(LVAssemblyInfo* asm, int flags);
+        public delegate int FreeNamespacesFn(LVNamespaceInfo** namespaces, int count);
+        public delegate int ClassInfoFn(LVAssembly* asm, char* typeName, LVClassInfo* info);
+        public delegate int FreeClassInfoFn(LVClassInfo* info);
+        public delegate int ListMethodsFn(LVAssembly* asm, char* typeName, LVMethList** list, int loadMethods);
+        public delegate int FreeMethodsFn(LVMethList* list);
+        public delegate int ListPropsFn(LVAssembly* asm, char* typeName, LVPropList** list);
+        public delegate int FreePropsFn(LVPropList* list);
+        public delegate int ListEventsFn(LVAssembly* asm, char* typeName, LVEventList** list);
+        public delegate int FreeEventsFn(LVEventList* list);
+        public delegate int InheritsFn(LVAssembly* childAsm, char* childType, LVAssembly* parentAsm, char* parentType, int* result);
+        public delegate int IconFn(LVAssembly* asm, char* typeName, HICON__** icon, LStr*** errStrOut);
+        public delegate int TypeInfoFn(int objectId, LVTypeInfo* info, LStr*** errStrOut);
+        public delegate int FreeTypeInfoFn(LVTypeInfo* info);
         public delegate int CLRVersionFn(char** version);
         public delegate int IsDownCastOKFn(int objectId, LVAssembly* asm, char* typeName, int* isOK, LStr*** errStrOut);
         public delegate int CloseInstanceFn(int instance, int removeObjFromSyncInvokeTable);

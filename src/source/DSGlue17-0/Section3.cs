@@ -259,6 +259,8 @@ namespace NationalInstruments.LabVIEW
 		/// </summary>
 		static public unsafe char* ToUnicodeString(String arg)
 		{
+			if (arg == null)
+				return null;  // as .NET's StringToCoTaskMemUni; Mono's throws
 			System.IntPtr intPtrVariable = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUni(arg);
 			return (char*)intPtrVariable.ToPointer ();
 	}
