@@ -421,6 +421,13 @@ namespace NationalInstruments.LabVIEW
             return (type.IsInstanceOfType(target) ? true : false);
         }
 
+        // Only a .NET refnum can hold a control.
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe bool ShouldAddToSyncInvokeTable(IlvTypeDescriptor* td)
+        {
+            return td != null && td->Code == LVTypeCode.DotNetRefnum;
+        }
+
         // Retrieves the Type for a given object.
         static private Type GetObjectType(String assemblyName, String assemblyPath,
             String typeName, ObjectId objectId)

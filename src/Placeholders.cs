@@ -13,17 +13,10 @@ namespace NationalInstruments.LabVIEW
     {
         unsafe int DNPropNodeSetGet(int objectId, int invokeType, byte** LVData, int* isRead, int* isFieldArr, int numProplists, int* listCount, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut) { throw new NotImplementedException(); }
     }
-    partial class LVConvert
-    {
-        public unsafe object ConvertToObject(void* d, IlvTypeDescriptor* td, Type t) { throw new NotImplementedException(); }
-        public unsafe void ConvertToLVType(object o, void* d, IlvTypeDescriptor* td) { throw new NotImplementedException(); }
-        public unsafe void ConvertToLVType(ref ObjectId o, void* d, IlvTypeDescriptor* td, int freeData) { throw new NotImplementedException(); }
-    }
     sealed partial class DNRuntime
     {
         public void CreateInstance(bool d, Type t, int[] f, ref ObjectId[] p, ref ObjectId i, LVLicenseContext c) { throw new NotImplementedException(); }
         public void CreateInstance(bool d, Type t, int[] f, object[] p, ref ObjectId i, LVLicenseContext c) { throw new NotImplementedException(); }
         public void InvokeMethod(int it, Type t, object o, string m, Type[] ts, int[] f, object[] p, IntPtr td) { throw new NotImplementedException(); }
-        unsafe bool ShouldAddToSyncInvokeTable(IlvTypeDescriptor* td) { throw new NotImplementedException(); }
     }
 }

@@ -81,7 +81,8 @@ using System.Runtime.InteropServices;
       mgeFailedToListProperties = 1304,
       mgeFailedToListEvents = 1305,
       kDotNetLoadFailure = 1306,
-      kDotNetLoadDispatchFailure = 1307
+      kDotNetLoadDispatchFailure = 1307,
+      mgeDataConversionFailure = 1309
       }
 
    public static class DNErrorCode

@@ -75,6 +75,23 @@ namespace NationalInstruments.LabVIEW.Tests
             return new ObjectId(id).Target;
         }
 
+        public static IlvTypeDescriptor* Td(LVTypeCode code, int numDims = 0, IlvTypeDescriptor* element = null)
+        {
+            IlvTypeDescriptor* td = (IlvTypeDescriptor*)Marshal.AllocHGlobal(sizeof(IlvTypeDescriptor));
+            td->Code = code;
+            td->NumDims = numDims;
+            td->Element = element;
+            return td;
+        }
+
+        public static LStr** NewString(string s)
+        {
+            LStr** h = (LStr**)DSNewHandle((UIntPtr)(uint)(4 + s.Length));
+            (*h)->cnt = s.Length;
+            Marshal.Copy(System.Text.Encoding.ASCII.GetBytes(s), 0, (IntPtr)(*h)->str, s.Length);
+            return h;
+        }
+
         // Reads a LabVIEW string handle and disposes of it.
         public static string TakeString(LStr** h)
         {
@@ -110,6 +127,10 @@ namespace NationalInstruments.LabVIEW.Tests
         public delegate int IconFn(LVAssembly* asm, char* typeName, HICON__** icon, LStr*** errStrOut);
         public delegate int TypeInfoFn(int objectId, LVTypeInfo* info, LStr*** errStrOut);
         public delegate int FreeTypeInfoFn(LVTypeInfo* info);
+        public delegate int ToDNFn(void* data, IlvTypeDescriptor* td, LVAssembly* asm, char* typeName, int* objectId, LStr*** errStrOut);
+        public delegate int ToLVFn(int* objectId, void* data, IlvTypeDescriptor* td, int freeData, LStr*** errStrOut);
+        public delegate int GetIUnknownFn(int objectId, IUnknown** unknown, LStr*** errStrOut);
+        public delegate int GetObjectFn(IUnknown* unknown, int* objectId, LStr*** errStrOut);
         public delegate int CLRVersionFn(char** version);
         public delegate int IsDownCastOKFn(int objectId, LVAssembly* asm, char* typeName, int* isOK, LStr*** errStrOut);
         public delegate int CloseInstanceFn(int instance, int removeObjFromSyncInvokeTable);
