@@ -21,4 +21,17 @@ static class NativeCall
         il.Emit(OpCodes.Ret);
         return (T)(object)method.CreateDelegate(typeof(T));
     }
+
+    // Arrays as LabVIEW hands them: zero-terminated UTF-16 strings, and pointers.
+    public static unsafe char** Strings(params string[] strings)
+    {
+        return (char**)Pointers(Array.ConvertAll(strings, s => s == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(s)));
+    }
+
+    public static unsafe void** Pointers(params IntPtr[] pointers)
+    {
+        IntPtr block = Marshal.AllocHGlobal(IntPtr.Size * Math.Max(1, pointers.Length));
+        Marshal.Copy(pointers, 0, block, pointers.Length);
+        return (void**)block;
+    }
 }

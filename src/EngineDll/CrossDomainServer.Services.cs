@@ -41,6 +41,72 @@ using System.Runtime.Remoting.Channels.Tcp;
          return rt;
          }
 
+      // A LabVIEW property node on one object: for each item, follows its dotted names, then
+      // reads or writes the last one. wcharArr holds the object's type (name, assembly name,
+      // assembly path), then each item's names, each with its type (name, type name, assembly
+      // name, assembly path); isFieldArr has one flag per name.
+      unsafe int DNPropNodeSetGet(int objectId, int invokeType, byte** LVData,
+         int* isRead, int* isFieldArr, int numProplists, int* listCount, char** wcharArr,
+         IlvTypeDescriptor** tdrArr, LStr *** errStrOut)
+         {
+         int rt = (int) eDotNetLVErrors.Success;
+         DNError dnErr = null;
+
+         try
+            {
+            Type objectType = GetType(new String (wcharArr[0]), new String (wcharArr[1]), new String (wcharArr[2]));
+            object theObject = (new ObjectId (objectId)).Target;
+            char** propArr = wcharArr + 3;
+
+            for (int item = 0; item < numProplists; ++item)
+               {
+               Type invokingType = objectType;
+               object invokingObject = theObject;
+               int itemInvokeType = invokeType;
+               int nNames = listCount[item];
+
+               if (nNames > 1)
+                  {
+                  GetDottedProp(ref invokingType, ref invokingObject, nNames - 1, propArr,
+                     invokeType, isFieldArr, tdrArr + item);
+                  itemInvokeType = 0;
+                  }
+
+               char** last = propArr + 4 * (nNames - 1);
+               String name = new String (last[0]);
+               Type propType = GetType(new String (last[1]), new String (last[2]), new String (last[3]));
+               bool read = (isRead[item] != 0);
+               object value = null;
+
+               if (!read)
+                  DNConvertToDNType(LVData[item], tdrArr[item], propType, ref value);
+
+               if (isFieldArr[nNames - 1] != 0)
+                  m_runtime.GetSetField(itemInvokeType, invokingType, invokingObject, name, read, ref value);
+               else
+                  m_runtime.InvokeProperty(itemInvokeType, invokingType, invokingObject, name, 
+                     propType, read, ref value, new IntPtr(tdrArr[item]));
+
+               if (read)
+                  DNConvertToLVType(value, LVData[item], tdrArr[item]);
+
+               propArr = last + 4;
+               isFieldArr += nNames;
+               }
+            }
+         catch (System.Exception e)
+            {
+            dnErr = DNError.DNErrorFromException(e);
+            
+            if (dnErr != null)
+               rt = DNError.ExtractErrorMsg(dnErr, errStrOut);
+            else
+               rt = (int)eDotNetLVErrors.kDotNetLoadDispatchFailure;
+            }
+
+         return rt;
+         }
+
       // Registers each assembly's name and path with the resolver.
       unsafe int DNSetAssemblyResolvePaths(LVAssembly** lvAssemblyArray, uint size)
          {

@@ -380,6 +380,18 @@ using System.Drawing;
         pSetup->DNSetAssemblyResolvePaths = (IntPtr)GetFunctionPointerForDelegate(
             uSetAssemblyResolvePaths
             ).ToPointer();
+
+        dInvokeProperty uInvokeProperty = new dInvokeProperty(DNInvokeProperty);
+        m_dInvokeProperty = uInvokeProperty;
+        pSetup->DNInvokeProperty = (IntPtr)GetFunctionPointerForDelegate(
+            uInvokeProperty
+            ).ToPointer();
+
+        dGetSetField uGetSetField = new dGetSetField(DNGetSetField);
+        m_dGetSetField = uGetSetField;
+        pSetup->DNGetSetField = (IntPtr)GetFunctionPointerForDelegate(
+            uGetSetField
+            ).ToPointer();
          }
       #endregion
 
@@ -759,6 +771,16 @@ using System.Drawing;
          byte** LVData, [In]char** wcharArr, [In]IlvTypeDescriptor** tdrArr,
          LStr *** errStrOut);
 
+
+      unsafe delegate int dInvokeProperty(int invokeType, 
+         LVAssembly * lvAssembly, [In]char * typeName, int objectId, 
+         [In]char * propertyName, int * pParam, LVAssembly * lvPropTypeAssembly, 
+         [In]char * propTypeName, int getProp,
+         [In]IlvTypeDescriptor ** td, LStr *** errStrOut);
+
+      unsafe delegate int dGetSetField(int invokeType,
+         LVAssembly * lvAssembly, [In]char * typeName, int objectId, 
+         [In]char * fieldName, int * pParam, int getField, LStr *** errStrOut);
 
       // Common Invoker
       unsafe delegate int dInvokeMethod(int invokeType, 
@@ -2321,5 +2343,7 @@ using System.Drawing;
       private dGetSavedLicenseKey m_dGetSavedLicenseKey;
       private dSetSavedLicenseKey m_dSetSavedLicenseKey;
       private dSetAssemblyResolvePaths m_dSetAssemblyResolvePaths; 
+      private dInvokeProperty m_dInvokeProperty;
+      private dGetSetField m_dGetSetField;
       }
 }

@@ -65,6 +65,8 @@ using System.Runtime.InteropServices;
       public IntPtr DNGetSavedLicenseKey;
       public IntPtr DNSetSavedLicenseKey;
       public IntPtr DNSetAssemblyResolvePaths;
+      public IntPtr DNInvokeProperty;
+      public IntPtr DNGetSetField;
       }
 
    #endregion

@@ -131,6 +131,24 @@ namespace NationalInstruments.LabVIEW.Tests
         public delegate int ToLVFn(int* objectId, void* data, IlvTypeDescriptor* td, int freeData, LStr*** errStrOut);
         public delegate int GetIUnknownFn(int objectId, IUnknown** unknown, LStr*** errStrOut);
         public delegate int GetObjectFn(IUnknown* unknown, int* objectId, LStr*** errStrOut);
+        public delegate int CreateFn(int isDesigntime, LVAssembly* asm, char* typeName, int numParams,
+            int* paramFlags, int* paramData, int* instance, int licenseContext, LStr*** errStrOut);
+        public delegate int CreateNewFn(int isDesigntime, int numParams, int* paramFlags, int* instance, int licenseContext,
+            void** data, char** names, void** tds, LStr*** errStrOut);
+        public delegate int InvokeFn(int invokeType, int objectId, char* methodName, int numParams, int* paramFlags,
+            void** data, int nProps, char** propNames, int* isField, char** names, void** tds, LStr*** errStrOut);
+        public delegate int PropNodeFn(int objectId, int invokeType, void** data, int* isRead, int* isField,
+            int numItems, int* listCount, char** names, void** tds, LStr*** errStrOut);
+        public delegate int InvokePropertyFn(int invokeType, LVAssembly* asm, char* typeName, int objectId, char* propertyName,
+            int* param, LVAssembly* propTypeAsm, char* propTypeName, int getProp, IlvTypeDescriptor** td, LStr*** errStrOut);
+        public delegate int GetSetFieldFn(int invokeType, LVAssembly* asm, char* typeName, int objectId, char* fieldName,
+            int* param, int getField, LStr*** errStrOut);
+        public delegate int RuntimeKeyFn(LVAssembly* asm, char* typeName, char** key, LStr*** errStrOut);
+        public delegate int SetRuntimeKeyFn(LVAssembly* asm, char* typeName, char* key, LStr*** errStrOut);
+        public delegate int CreateContextFn(int* context, int usageMode, LStr*** errStrOut);
+        public delegate int DestroyContextFn(int context, LStr*** errStrOut);
+        public delegate int SavedKeyFn(int context, LVAssembly* asm, char* typeName, char** key, LStr*** errStrOut);
+        public delegate int SetSavedKeyFn(int context, LVAssembly* asm, char* typeName, char* key, LStr*** errStrOut);
         public delegate int CLRVersionFn(char** version);
         public delegate int IsDownCastOKFn(int objectId, LVAssembly* asm, char* typeName, int* isOK, LStr*** errStrOut);
         public delegate int CloseInstanceFn(int instance, int removeObjFromSyncInvokeTable);
