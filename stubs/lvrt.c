@@ -1,7 +1,8 @@
 /* Stand-in for the LabVIEW runtime library (lvrt): the manager functions that
  * NationalInstruments.LabVIEW's Module1 imports, so that the assembly runs outside LabVIEW.
  * A handle is a block holding a pointer to a malloc'd data block, as LabVIEW's are.
- * A path is this stand-in's own small record: the PATH_MAGIC word, a length, the text. */
+ * A path is this stand-in's own small record: the PATH_MAGIC word, a length, the text.
+ * A .NET event's callback VI is a C function pointer (CallLVEventCallback). */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -63,4 +64,17 @@ char **PathToCString(const PathRef *path)
     if (h)
         memcpy(*h, path->text, (size_t)path->len);
     return h;
+}
+
+/* The callback VI of a .NET event: here the VI reference is a C function pointer,
+ * called with the other values; its answer is passed back. */
+typedef int32_t (*EventCallbackVI)(void *userParameter, void *cookie, int32_t type, int32_t flags,
+                                   int32_t argsObjectId, int32_t *retObjectId);
+
+int32_t CallLVEventCallback(void *viReference, void *userParameter, void *cookie, int32_t type,
+                            int32_t flags, int32_t argsObjectId, int32_t *retObjectId)
+{
+    if (viReference == NULL)
+        return 1; /* mgArgErr */
+    return ((EventCallbackVI)viReference)(userParameter, cookie, type, flags, argsObjectId, retObjectId);
 }

@@ -38,6 +38,12 @@ using System.Runtime.InteropServices;
       [DllImport("lvrt.dll", CallingConvention = CallingConvention.Cdecl)]
       public static extern byte ** PathToCString(PathRef * path);
 
+      // Calls the VI registered for a .NET event: the event's arguments as an ObjectId of an
+      // object[]; the VI's answer comes back as an ObjectId (0 for none).
+      [DllImport("lvrt.dll", CallingConvention = CallingConvention.Cdecl)]
+      public static extern int CallLVEventCallback(IntPtr viReference, IntPtr userParameter, IntPtr cookie,
+         int type, int flags, int argsObjectId, int * retObjectId);
+
       #endregion
       }
 }

@@ -149,6 +149,8 @@ namespace NationalInstruments.LabVIEW.Tests
         public delegate int DestroyContextFn(int context, LStr*** errStrOut);
         public delegate int SavedKeyFn(int context, LVAssembly* asm, char* typeName, char** key, LStr*** errStrOut);
         public delegate int SetSavedKeyFn(int context, LVAssembly* asm, char* typeName, char* key, LStr*** errStrOut);
+        public delegate int RegisterEventFn(int register, LVAssembly* asm, char* typeName, int objectId, uint type, uint flags,
+            char* eventName, void* vi, void* cookie, void* userParam, LStr*** errStrOut);
         public delegate int CLRVersionFn(char** version);
         public delegate int IsDownCastOKFn(int objectId, LVAssembly* asm, char* typeName, int* isOK, LStr*** errStrOut);
         public delegate int CloseInstanceFn(int instance, int removeObjFromSyncInvokeTable);

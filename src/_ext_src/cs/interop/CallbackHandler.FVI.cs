@@ -218,9 +218,28 @@ namespace NationalInstruments.LabVIEW
             return dynMethod.CreateDelegate(handlerType, veppDisp);
         }
      
-        public object CallLabView(CallbackInfo info, object[] args, Type retType)
+        // Hands a fired event to LabVIEW; returns the object that LabVIEW answers with.
+        public unsafe object CallLabView(CallbackInfo info, object[] args, Type retType)
         {
-            throw new NotImplementedException();
+            ObjectId argsId = new ObjectId(args);
+            int retId = 0;
+            int err;
+            try
+            {
+                err = Module1.CallLVEventCallback(info.ViReference, info.UserParameter, info.Cookie,
+                    info.Type, info.Flags, argsId.ToNative(), &retId);
+            }
+            finally
+            {
+                argsId.Finalize();
+            }
+            if (err != 0)
+                throw new DNError(err, "LabVIEW's callback for the event failed");
+
+            object result = new ObjectId(retId).Target;
+            if (result != null && retType != null && !retType.IsInstanceOfType(result))
+                result = Convert.ChangeType(result, retType);
+            return result;
         }
 
         [return:MarshalAs(UnmanagedType.U1)]
