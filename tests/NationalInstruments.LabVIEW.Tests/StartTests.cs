@@ -52,8 +52,12 @@ namespace NationalInstruments.LabVIEW.Tests
         [Fact]
         public void CloseInstanceFreesTheHandle()
         {
-            WeakReference weak;
-            int id = MakeInstance(out weak);
+            // Made on a thread of its own, so that no stale stack slot keeps the object alive.
+            WeakReference weak = null;
+            int id = 0;
+            var thread = new System.Threading.Thread(() => id = MakeInstance(out weak));
+            thread.Start();
+            thread.Join();
             Assert.Equal(0, Host.Slot<Host.CloseInstanceFn>(Host.Setup->DNCloseObject)(id, 0));
             GC.Collect();
             GC.WaitForPendingFinalizers();
