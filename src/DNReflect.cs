@@ -124,6 +124,18 @@ namespace NationalInstruments.LabVIEW
                     DNObjUtils.FreeUnicodeString(hCulture);
                     pAssemblyInfo->Culture = null;
                 }
+                char* hPublicKeyToken = pAssemblyInfo->PublicKeyToken;
+                if (hPublicKeyToken != null)
+                {
+                    DNObjUtils.FreeUnicodeString(hPublicKeyToken);
+                    pAssemblyInfo->PublicKeyToken = null;
+                }
+                char* hVersion = pAssemblyInfo->Version;
+                if (hVersion != null)
+                {
+                    DNObjUtils.FreeUnicodeString(hVersion);
+                    pAssemblyInfo->Version = null;
+                }
             }
         }
         
