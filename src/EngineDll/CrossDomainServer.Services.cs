@@ -1,17 +1,21 @@
 namespace NationalInstruments.LabVIEW
 {
 using System;
+using System.Collections;
 using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 
    public partial class CrossDomainServer
       {
-      // Registers a remoting TCP channel on a free port, so that objects made in this
-      // domain can be reached from others.
+      // Registers a remoting TCP channel on a free port of this machine's loopback, so that
+      // objects made in this domain can be reached from others here, and not from the network.
       void RegisterForDotNetRemoting()
          {
-         TcpChannel channel = new TcpChannel(0);
+         IDictionary properties = new Hashtable();
+         properties["port"] = 0;
+         properties["bindTo"] = "127.0.0.1";
+         TcpChannel channel = new TcpChannel(properties, null, null);
          ChannelServices.RegisterChannel(channel, false);
          m_channel = channel;
          }
@@ -67,8 +71,10 @@ using System.Runtime.Remoting.Channels.Tcp;
 
                if (nNames > 1)
                   {
+                  // The item's descriptor is for its last name; the names before it have none.
+                  IlvTypeDescriptor** dottedTds = stackalloc IlvTypeDescriptor*[nNames - 1];
                   GetDottedProp(ref invokingType, ref invokingObject, nNames - 1, propArr,
-                     invokeType, isFieldArr, tdrArr + item);
+                     invokeType, isFieldArr, dottedTds);
                   itemInvokeType = 0;
                   }
 

@@ -616,15 +616,15 @@ using System.Drawing;
             Assembly assembly = GetAssembly (assemblyName, assemblyPath);
 
             String typeKey = assemblyName + typeName;
-            if (!m_Types.Contains(typeKey))
+            if (!LookUpType(typeKey))
                {
                type = assembly.GetType(typeName);
                if (type != null)
-                  m_Types[typeKey] = type;
+                  AddType(type, typeKey);
                }
             else
                {
-               type =(Type)m_Types[typeKey];
+               type =(Type)RetrieveType(typeKey);
                }
 
             if (type == null)
@@ -1400,6 +1400,9 @@ using System.Drawing;
                if (bitmap == null)
                   bitmap = new Bitmap(image);
                hIcon = bitmap.GetHicon();
+               if (bitmap != image)
+                  bitmap.Dispose();
+               image.Dispose();
                }
 
             *phIcon = (HICON__ *)hIcon.ToPointer();
@@ -1835,7 +1838,7 @@ using System.Drawing;
                }
             else
                {
-               IntPtr typePtr = new IntPtr(*td);
+               IntPtr typePtr = new IntPtr(td[i]);
 
                m_runtime.InvokeProperty(invokeType,
                   invokingType, invokingObject, 

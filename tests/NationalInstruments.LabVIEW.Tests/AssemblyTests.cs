@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -92,6 +94,21 @@ namespace NationalInstruments.LabVIEW.Tests
             Assert.Equal(0, Host.Slot<Host.ResolvePathsFn>(Host.Setup->DNSetAssemblyResolvePaths)(&array, 1));
             Assert.Equal(0, Discover(name, null, out loaded));
             Assert.EndsWith("SlotLib.dll", loaded);
+
+            // The domain's resolver answers this assembly's own name with it, whatever the culture's casing
+            // rules (here the probing path holds a copy, so the runtime does not ask it).
+            var self = typeof(CrossDomainServer).Assembly;
+            var resolver = self.GetType("NationalInstruments.LabVIEW.CompInfoAssemblyResolver").GetMethod("Resolver");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try
+            {
+                Assert.Same(self, resolver.Invoke(null, new object[] { null, new ResolveEventArgs("NationalInstruments.LabVIEW, Version=9.0.0.0") }));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -100,6 +117,9 @@ namespace NationalInstruments.LabVIEW.Tests
             Assert.Equal((uint)newCLRTypes.kNiNetNewCLRDomain, Host.Setup->bIsNewCLR);
             var channel = ChannelServices.RegisteredChannels.OfType<TcpChannel>().Single();
             var uri = new Uri(((ChannelDataStore)channel.ChannelData).ChannelUris[0]);
+            // It listens on this machine's loopback only, not on every interface.
+            var listener = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Single(e => e.Port == uri.Port);
+            Assert.True(IPAddress.IsLoopback(listener.Address), listener.ToString());
             using (var client = new TcpClient())
             {
                 client.Connect("127.0.0.1", uri.Port);

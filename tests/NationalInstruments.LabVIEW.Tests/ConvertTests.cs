@@ -93,6 +93,8 @@ namespace NationalInstruments.LabVIEW.Tests
             Assert.Equal(new[] { 1, 2, 3 }, ToDN(&h, oneD));
             ToLV(new[] { 9, 8, 7, 6, 5 }, &h, oneD);
             Assert.Equal(new[] { 5, 9, 8, 7, 6, 5 }, Ints(h, 6));
+            ToLV(null, &h, oneD);  // no array is an empty one
+            Assert.Equal(new[] { 0 }, Ints(h, 1));
 
             var twoD = Host.Td(LVTypeCode.Array, 2, Host.Td(LVTypeCode.I32));
             h = NewArray(new[] { 2, 3 }, new[] { 1, 2, 3, 4, 5, 6 });

@@ -20,6 +20,14 @@ namespace NationalInstruments.LabVIEW.Tests
 
     public struct Pair { public int A; }
 
+    // On Box<int>, Put(T) and Put(int) take the same arguments.
+    public class Box<T>
+    {
+        public string Put(string x) { return "string"; }
+        public string Put(T x) { return "T"; }
+        public string Put(int x) { return "int"; }
+    }
+
     // A control whose members must be called through its ISynchronizeInvoke.
     public class Widget : ISynchronizeInvoke
     {
@@ -150,6 +158,17 @@ namespace NationalInstruments.LabVIEW.Tests
                 resultData, Concat(T(typeof(Counter)), T(typeof(int))), NativeCall.Pointers((IntPtr)I32)));
             Assert.StartsWith("1058: ", e.Message);
             Assert.Contains("NoSuch", e.Message);
+        }
+
+        [Fact]
+        public void InvokeOnAGenericTypeTakesTheOverloadOfTheGivenTypes()
+        {
+            int* flags = stackalloc int[] { FOUT, 0 };
+            LStr** result = null;
+            int x = 1;
+            Invoke(0, Host.Id(new Box<int>()), "Put", 2, flags, NativeCall.Pointers((IntPtr)(&result), (IntPtr)(&x)),
+                Concat(T(typeof(Box<int>)), T(typeof(string)), T(typeof(int))), NativeCall.Pointers((IntPtr)Str, (IntPtr)I32));
+            Assert.Equal("int", Host.TakeString(result));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Globalization;
+using System.Linq;
 
 namespace NationalInstruments.LabVIEW
 {
@@ -29,6 +30,9 @@ namespace NationalInstruments.LabVIEW
 												Type[]	types,
 												ParameterModifier[] @params) 
 		{	
+			// Only the candidates that take exactly the given types.
+			if (match != null)
+				match = Array.FindAll(match, m => Array.ConvertAll(m.GetParameters(), p => p.ParameterType).SequenceEqual(types));
 			if (match != null && match.Length > 0)
 			{
 				MethodBase[] original_defs = match[0].DeclaringType.GetGenericTypeDefinition().GetMethods();                
@@ -37,7 +41,7 @@ namespace NationalInstruments.LabVIEW
 				{            
 					for (int j = 0; j < original_defs.Length; j++)
 					{
-						if (match[i].MetadataToken == original_defs[j].MetadataToken && !original_defs[j].ContainsGenericParameters)
+						if (match[i].MetadataToken == original_defs[j].MetadataToken && !Array.Exists(original_defs[j].GetParameters(), p => p.ParameterType.ContainsGenericParameters))
 						{							
 							return match[i];                        
 						}                    

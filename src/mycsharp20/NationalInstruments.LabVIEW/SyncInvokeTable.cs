@@ -22,6 +22,9 @@ namespace NationalInstruments.LabVIEW
 			Object gcHandle = GCHandle.Alloc(control, GCHandleType.Weak);
 			Monitor.Enter(m_lock);
 			try {
+				Object oldHandle = m_syncInvokeTable[key];
+				if (oldHandle != null)
+					((GCHandle)oldHandle).Free();
 				m_syncInvokeTable[key] = gcHandle;
 			}
 			finally {

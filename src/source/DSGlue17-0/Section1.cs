@@ -443,7 +443,7 @@ namespace NationalInstruments.LabVIEW
 				{
 					StringBuilder sb = new StringBuilder();
 
-					int handle = ((IntPtr) m_ref).ToInt32();
+					long handle = ((IntPtr) m_ref).ToInt64();
 					sb.AppendFormat ("TARGET handle: 0x{0} ", handle.ToString ("X"));
 
 					Int32 threadId = AppDomain.GetCurrentThreadId();

@@ -120,6 +120,16 @@ partial class LVConvert
       IlvTypeDescriptor* elementTd = td->Element;
       int numDims = td->NumDims;
       int elementSize = ElementSize(elementTd);
+      if (array == null)  // no array is an empty one, as no string is an empty string
+         array = Array.CreateInstance(NaturalType(elementTd), new int[numDims]);
+
+      // Element handles already there are kept for the elements that stay and freed for the others.
+      bool elementHandles = elementTd->Code == LVTypeCode.String || elementTd->Code == LVTypeCode.Array;
+      int oldLength = (*phArray == null) ? 0 : 1;
+      for (int d = 0; d < numDims && oldLength > 0; d++)
+         oldLength *= ((int*)**phArray)[d];
+      for (int i = array.Length; elementHandles && i < oldLength; i++)
+         Module1.DSDisposeHandle(*(void**)((byte*)((int*)**phArray + numDims) + i * elementSize));
       SetHandleSize((void***)phArray, (uint)(numDims * sizeof(int) + array.Length * elementSize));
 
       int* dims = (int*)**phArray;
@@ -141,8 +151,8 @@ partial class LVConvert
       for (int i = 0; i < array.Length; i++)
       {
          byte* pElement = pElements + i * elementSize;
-         if (elementTd->Code == LVTypeCode.String || elementTd->Code == LVTypeCode.Array)
-            *(void**)pElement = null;  // a new handle for each element
+         if (elementHandles && i >= oldLength)
+            *(void**)pElement = null;  // a new handle for each new element
          ConvertToLVType(array.GetValue(indices), pElement, elementTd);
          IncIndices(indices, numDims, numDims - 1, bounds, false);
       }

@@ -40,7 +40,7 @@ namespace NationalInstruments.LabVIEW
 					// When compiled code is loaded into the UI thread, "lvexe.exe" runs inthe context of the exe.
 					// so the assembly must be resolved by the LabVIEW versino that is running.
 					string niLV = "nationalinstruments.labview,";
-					if (String.Compare (lowerName, 0, niLV, 0, niLV.Length) == 0)
+					if (String.Compare (assemName, 0, niLV, 0, niLV.Length, StringComparison.OrdinalIgnoreCase) == 0)
 						// there will only ever be one version of NationalInstruments.LabVIEW.dll in memory, so
 						// we need to avoid the situation where the assembly is loaded on one version of lvexe and
 						// then reloaded on another.
