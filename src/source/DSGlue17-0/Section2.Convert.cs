@@ -129,7 +129,7 @@ partial class LVConvert
       for (int d = 0; d < numDims && oldLength > 0; d++)
          oldLength *= ((int*)**phArray)[d];
       for (int i = array.Length; elementHandles && i < oldLength; i++)
-         Module1.DSDisposeHandle(*(void**)((byte*)((int*)**phArray + numDims) + i * elementSize));
+         Module1.DSDisposeHandle(*(void**)(**phArray + numDims * sizeof(int) + i * elementSize));
       SetHandleSize((void***)phArray, (uint)(numDims * sizeof(int) + array.Length * elementSize));
 
       int* dims = (int*)**phArray;
