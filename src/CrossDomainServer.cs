@@ -94,75 +94,75 @@ using System.Drawing;
          m_dGetCLRVersion = uGetCLRversion; 
 
          pSetup->DNGetCLRVersion
-            = (IntPtr)GetFunctionPointerForDelegate( uGetCLRversion ).ToPointer();
+            = GetFunctionPointerForDelegate( uGetCLRversion );
 
          dFreeCLRVersion uFreeCLRVersion = new dFreeCLRVersion(DNFreeCLRVersion); 
          m_dFreeCLRVersion = uFreeCLRVersion; 
 
          pSetup->DNFreeCLRVersion
-            = (IntPtr)GetFunctionPointerForDelegate( uFreeCLRVersion ).ToPointer();
+            = GetFunctionPointerForDelegate( uFreeCLRVersion );
 
          dListAssembliesInGAC ulAssemblyListGAC = new dListAssembliesInGAC(DNListAssembliesInGAC); 
          m_dListAssembliesInGAC = ulAssemblyListGAC; 
 
          pSetup->DNListAssembliesInGAC
-            = (IntPtr)GetFunctionPointerForDelegate( ulAssemblyListGAC ).ToPointer();
+            = GetFunctionPointerForDelegate( ulAssemblyListGAC );
 
          dListAllLoadedAssemblies ulLoadedAssemblies 
             = new dListAllLoadedAssemblies(DNListAllLoadedAssemblies); 
          m_dListAllLoadedAssemblies = ulLoadedAssemblies; 
 
          pSetup->DNListAllLoadedAssemblies
-            = (IntPtr)GetFunctionPointerForDelegate( ulLoadedAssemblies ).ToPointer();
+            = GetFunctionPointerForDelegate( ulLoadedAssemblies );
 
          dGetReferencedAssemblies ugetReferencedAssemblies
             = new dGetReferencedAssemblies(DNGetReferencedAssemblies); 
          m_dGetReferencedAssemblies = ugetReferencedAssemblies; 
 
          pSetup->DNGetReferencedAssemblies
-            = (IntPtr)GetFunctionPointerForDelegate( ugetReferencedAssemblies ).ToPointer();
+            = GetFunctionPointerForDelegate( ugetReferencedAssemblies );
 
          dFreeAssemblyList ufreeAssemblyList
             = new dFreeAssemblyList(DNFreeAssemblyList); 
          m_dFreeAssemblyList = ufreeAssemblyList; 
 
          pSetup->DNFreeAssemblyList
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeAssemblyList ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeAssemblyList );
 
          dFreeAssemblyInfoForDisplayList ufreeAssemDisplayList
             = new dFreeAssemblyInfoForDisplayList(DNFreeAssemblyInfoForDisplayList);
          m_dFreeAssemblyInfoForDisplayList = ufreeAssemDisplayList; 
 
          pSetup->DNFreeAssemblyInfoForDisplayList
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeAssemDisplayList ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeAssemDisplayList );
 
          dDiscoverAssembly ulDiscoverAssembly 
             = new dDiscoverAssembly(DNDiscoverAssembly); 
          m_dDiscoverAssembly = ulDiscoverAssembly; 
 
          pSetup->DNDiscoverAssembly
-            = (IntPtr)GetFunctionPointerForDelegate( ulDiscoverAssembly ).ToPointer();
+            = GetFunctionPointerForDelegate( ulDiscoverAssembly );
 
          dFreeAssembly ufreeAssembly
             = new dFreeAssembly(DNFreeAssembly); 
          m_dFreeAssembly = ufreeAssembly; 
 
          pSetup->DNFreeAssembly
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeAssembly ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeAssembly );
 
          dLookupAssemblyName ustrongName
             = new dLookupAssemblyName(DNLookupAssemblyName); 
          m_dLookupAssemblyName = ustrongName; 
 
          pSetup->DNLookupAssemblyName
-            = (IntPtr)GetFunctionPointerForDelegate( ustrongName ).ToPointer();
+            = GetFunctionPointerForDelegate( ustrongName );
 
          dGetClassInfo ugetClassInfo
             = new dGetClassInfo(DNGetClassInfo); 
          m_dGetClassInfo = ugetClassInfo; 
 
          pSetup->DNGetClassInfo
-            = (IntPtr)GetFunctionPointerForDelegate( ugetClassInfo ).ToPointer();
+            = GetFunctionPointerForDelegate( ugetClassInfo );
          
 
          dFreeLVClassInfo ufreeLVClassInfo
@@ -170,21 +170,21 @@ using System.Drawing;
          m_dFreeLVClassInfo = ufreeLVClassInfo; 
 
          pSetup->DNFreeLVClassInfo
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVClassInfo ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeLVClassInfo );
 
          dListClassesInAssembly ulListClassesInAssembly 
             = new dListClassesInAssembly(DNListClassesInAssembly); 
          m_dListClassesInAssembly = ulListClassesInAssembly; 
 
          pSetup->DNListClassesInAssembly
-            = (IntPtr)GetFunctionPointerForDelegate( ulListClassesInAssembly ).ToPointer();
+            = GetFunctionPointerForDelegate( ulListClassesInAssembly );
 
          dFreeNamespaceArray ufreeNamespaceArray
             = new dFreeNamespaceArray(DNFreeNamespaceArray); 
          m_dFreeNamespaceArray = ufreeNamespaceArray; 
 
          pSetup->DNFreeNamespaceArray
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeNamespaceArray ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeNamespaceArray );
 
 
 
@@ -194,14 +194,14 @@ using System.Drawing;
          m_dListMethodsInClass = ulListMethodInClass;
 
          pSetup->DNListMethodsInClass
-            = (IntPtr)GetFunctionPointerForDelegate( ulListMethodInClass ).ToPointer();
+            = GetFunctionPointerForDelegate( ulListMethodInClass );
 
          dFreeLVMethList ufreeLVMethList
             = new dFreeLVMethList(DNFreeLVMethList); 
          m_dFreeLVMethList = ufreeLVMethList;
 
          pSetup->DNFreeLVMethList
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVMethList ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeLVMethList );
 
 
 
@@ -211,7 +211,7 @@ using System.Drawing;
          m_dListPropsInClass = ulListPropsInClass; 
 
          pSetup->DNListPropsInClass
-            = (IntPtr)GetFunctionPointerForDelegate( ulListPropsInClass ).ToPointer();
+            = GetFunctionPointerForDelegate( ulListPropsInClass );
          
          
          dFreeLVPropList ufreeLVPropList
@@ -219,7 +219,7 @@ using System.Drawing;
          m_dFreeLVPropList = ufreeLVPropList; 
 
          pSetup->DNFreeLVPropList
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVPropList ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeLVPropList );
 
 
 
@@ -229,169 +229,169 @@ using System.Drawing;
          m_dListEventsInClass = ulListEventsInClass;
 
          pSetup->DNListEventsInClass
-            = (IntPtr)GetFunctionPointerForDelegate( ulListEventsInClass ).ToPointer();
+            = GetFunctionPointerForDelegate( ulListEventsInClass );
 
          dFreeLVEventList ufreeLVEventList
             = new dFreeLVEventList(DNFreeLVEventList); 
          m_dFreeLVEventList = ufreeLVEventList;
 
          pSetup->DNFreeLVEventList
-            = (IntPtr)GetFunctionPointerForDelegate( ufreeLVEventList ).ToPointer();
+            = GetFunctionPointerForDelegate( ufreeLVEventList );
 
          dClassInheritsFrom uClassInheritsFrom = new dClassInheritsFrom(DNClassInheritsFrom);
          m_dClassInheritsFrom  = uClassInheritsFrom;
-         pSetup->DNClassInheritsFrom = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNClassInheritsFrom = GetFunctionPointerForDelegate(
             uClassInheritsFrom
-            ).ToPointer();
+            );
 
 
 
          dGetIconForType uGetIconForType = new dGetIconForType(DNGetIconForType);
          m_dGetIconForType = uGetIconForType;
-         pSetup->DNGetIconForType = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNGetIconForType = GetFunctionPointerForDelegate(
             uGetIconForType
-            ).ToPointer();
+            );
 
          dGetRuntimeLicenseKey uGetRuntimeLicenseKey = new dGetRuntimeLicenseKey(DNGetRuntimeLicenseKey);
          m_dGetRuntimeLicenseKey = uGetRuntimeLicenseKey;
-         pSetup->DNGetRuntimeLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNGetRuntimeLicenseKey = GetFunctionPointerForDelegate(
             uGetRuntimeLicenseKey
-            ).ToPointer();
+            );
 
          dSetRuntimeLicenseKey uSetRuntimeLicenseKey = new dSetRuntimeLicenseKey(DNSetRuntimeLicenseKey);
          m_dSetRuntimeLicenseKey = uSetRuntimeLicenseKey;
-         pSetup->DNSetRuntimeLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNSetRuntimeLicenseKey = GetFunctionPointerForDelegate(
             uSetRuntimeLicenseKey
-            ).ToPointer();
+            );
 
         dCreateInstanceInDomain uCreateInstanceInDomain = new dCreateInstanceInDomain(DNCreateInstanceInDomain);
         m_dCreateInstanceInDomain = uCreateInstanceInDomain;
-        pSetup->DNCreateInstanceInDomain = (IntPtr)GetFunctionPointerForDelegate(
+        pSetup->DNCreateInstanceInDomain = GetFunctionPointerForDelegate(
            uCreateInstanceInDomain
-           ).ToPointer();
+           );
 
         dCreateInstanceInDomainNew uCreateInstanceInDomainNew = new dCreateInstanceInDomainNew(DNCreateInstanceInDomainNew);
         m_dCreateInstanceInDomainNew = uCreateInstanceInDomainNew;
-        pSetup->DNCreateInstanceInDomainNew = (IntPtr)GetFunctionPointerForDelegate(
+        pSetup->DNCreateInstanceInDomainNew = GetFunctionPointerForDelegate(
            uCreateInstanceInDomainNew
-           ).ToPointer();
+           );
 
         dPropNodeSetGet uPropNodeSetGet = new dPropNodeSetGet(DNPropNodeSetGet);
         m_dPropNodeSetGet = uPropNodeSetGet;
-        pSetup->DNPropNodeSetGet = (IntPtr)GetFunctionPointerForDelegate(
+        pSetup->DNPropNodeSetGet = GetFunctionPointerForDelegate(
            uPropNodeSetGet
-           ).ToPointer();
+           );
 
          dInvokeMethod uInvokeMethod = new dInvokeMethod(DNInvokeMethod);
          m_dInvokeMethod = uInvokeMethod;
-         pSetup->DNInvokeMethod = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNInvokeMethod = GetFunctionPointerForDelegate(
             uInvokeMethod
-            ).ToPointer();
+            );
 
 
         dRegisterEvent uRegisterEvent = new dRegisterEvent(DNRegisterEvent);
         m_dRegisterEvent = uRegisterEvent;
-        pSetup->DNRegisterEvent = (IntPtr)GetFunctionPointerForDelegate(
+        pSetup->DNRegisterEvent = GetFunctionPointerForDelegate(
            uRegisterEvent
-            ).ToPointer();
+            );
 
 
          dGetTypeInfoForObject uGetTypeInfoForObject = new dGetTypeInfoForObject(DNGetTypeInfoForObject);
          m_dGetTypeInfoForObject = uGetTypeInfoForObject;
-         pSetup->DNGetTypeInfoForObject = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNGetTypeInfoForObject = GetFunctionPointerForDelegate(
             uGetTypeInfoForObject
-            ).ToPointer();
+            );
 
 
          dFreeLVTypeInfo uFreeLVTypeInfo = new dFreeLVTypeInfo(DNFreeLVTypeInfo);
          m_dFreeLVTypeInfo = uFreeLVTypeInfo;
-         pSetup->DNFreeLVTypeInfo = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNFreeLVTypeInfo = GetFunctionPointerForDelegate(
             uFreeLVTypeInfo
-            ).ToPointer();
+            );
 
 
          dGetIUnknownForObject uGetIUnknownForObject = new dGetIUnknownForObject(DNGetIUnknownForObject);
          m_dGetIUnknownForObject = uGetIUnknownForObject;
-         pSetup->DNGetIUnknownForObject = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNGetIUnknownForObject = GetFunctionPointerForDelegate(
             uGetIUnknownForObject
-            ).ToPointer();
+            );
 
 
          dGetObjectForIUnknown uGetObjectForIUnknown = new dGetObjectForIUnknown(DNGetObjectForIUnknown);
          m_dGetObjectForIUnknown  = uGetObjectForIUnknown;
-         pSetup->DNGetObjectForIUnknown  = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNGetObjectForIUnknown  = GetFunctionPointerForDelegate(
             uGetObjectForIUnknown
-            ).ToPointer();
+            );
 
 
          dConvertToDNType uConvertToDNType = new dConvertToDNType(DNConvertToDNType);
          m_dConvertToDNType = uConvertToDNType;
-         pSetup->DNConvertToDNType = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNConvertToDNType = GetFunctionPointerForDelegate(
             uConvertToDNType
-            ).ToPointer();
+            );
 
 
          dConvertToLVType uConvertToLVType = new dConvertToLVType(DNConvertToLVType);
          m_dConvertToLVType = uConvertToLVType;
-         pSetup->DNConvertToLVType = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNConvertToLVType = GetFunctionPointerForDelegate(
             uConvertToLVType
-            ).ToPointer();
+            );
 
          dIsDownCastOK uIsDownCastOK = new dIsDownCastOK(DNIsDownCastOK);
          m_dIsDownCastOK = uIsDownCastOK;
-         pSetup->DNIsDownCastOK = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNIsDownCastOK = GetFunctionPointerForDelegate(
             uIsDownCastOK
-            ).ToPointer();
+            );
 
          dCloseInstance uCloseInstance = new dCloseInstance(DNCloseInstance);
          m_dCloseInstance = uCloseInstance;
-         pSetup->DNCloseObject = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNCloseObject = GetFunctionPointerForDelegate(
             uCloseInstance
-            ).ToPointer();
+            );
 
          // License Context   
          dCreateLicenseContext uCreateLicenseContext = new dCreateLicenseContext(DNCreateLicenseContext);
          m_dCreateLicenseContext = uCreateLicenseContext;
-         pSetup->DNCreateLicenseContext = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNCreateLicenseContext = GetFunctionPointerForDelegate(
             uCreateLicenseContext
-            ).ToPointer();
+            );
 
 
          dDestroyLicenseContext uDestroyLicenseContext = new dDestroyLicenseContext(DNDestroyLicenseContext);
          m_dDestroyLicenseContext = uDestroyLicenseContext;
-         pSetup->DNDestroyLicenseContext = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNDestroyLicenseContext = GetFunctionPointerForDelegate(
             uDestroyLicenseContext
-            ).ToPointer();
+            );
 
          dGetSavedLicenseKey uGetSavedLicenseKey = new dGetSavedLicenseKey(DNGetSavedLicenseKey);
          m_dGetSavedLicenseKey = uGetSavedLicenseKey;
-         pSetup->DNGetSavedLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNGetSavedLicenseKey = GetFunctionPointerForDelegate(
             uGetSavedLicenseKey
-            ).ToPointer();
+            );
 
          dSetSavedLicenseKey uSetSavedLicenseKey = new dSetSavedLicenseKey(DNSetSavedLicenseKey);
          m_dSetSavedLicenseKey = uSetSavedLicenseKey;
-         pSetup->DNSetSavedLicenseKey = (IntPtr)GetFunctionPointerForDelegate(
+         pSetup->DNSetSavedLicenseKey = GetFunctionPointerForDelegate(
             uSetSavedLicenseKey
-            ).ToPointer();
+            );
 
         dSetAssemblyResolvePaths uSetAssemblyResolvePaths = new dSetAssemblyResolvePaths(DNSetAssemblyResolvePaths);
         m_dSetAssemblyResolvePaths = uSetAssemblyResolvePaths;
-        pSetup->DNSetAssemblyResolvePaths = (IntPtr)GetFunctionPointerForDelegate(
+        pSetup->DNSetAssemblyResolvePaths = GetFunctionPointerForDelegate(
             uSetAssemblyResolvePaths
-            ).ToPointer();
+            );
 
         dInvokeProperty uInvokeProperty = new dInvokeProperty(DNInvokeProperty);
         m_dInvokeProperty = uInvokeProperty;
-        pSetup->DNInvokeProperty = (IntPtr)GetFunctionPointerForDelegate(
+        pSetup->DNInvokeProperty = GetFunctionPointerForDelegate(
             uInvokeProperty
-            ).ToPointer();
+            );
 
         dGetSetField uGetSetField = new dGetSetField(DNGetSetField);
         m_dGetSetField = uGetSetField;
-        pSetup->DNGetSetField = (IntPtr)GetFunctionPointerForDelegate(
+        pSetup->DNGetSetField = GetFunctionPointerForDelegate(
             uGetSetField
-            ).ToPointer();
+            );
          }
       #endregion
 
@@ -624,7 +624,7 @@ using System.Drawing;
                }
             else
                {
-               type =(Type)RetrieveType(typeKey);
+               type = RetrieveType(typeKey);
                }
 
             if (type == null)
@@ -657,7 +657,7 @@ using System.Drawing;
                }
             else
                {
-               type =(Type)RetrieveType(typeKey);
+               type = RetrieveType(typeKey);
                }
 
             if (type == null)

@@ -177,7 +177,7 @@ partial class LVConvert
    [return: MarshalAs (UnmanagedType.U1)]
       public static bool FromBoolCode(byte data)
    {
-      return data == (Byte) 1;
+      return data == 1;
    }
 
    // convert from a native string code to a CLR string object
@@ -522,7 +522,7 @@ partial class LVConvert
          else if (elementType.Equals(typeof(char)))
          {
             char[] a;
-            a = pArray as char[];;
+            a = pArray as char[];
 
             if (a != null)
             {
@@ -534,7 +534,7 @@ partial class LVConvert
          else if (elementType.Equals(typeof(byte)))
          {
             byte[] a;
-            a = pArray as byte[];;
+            a = pArray as byte[];
 
             if (a != null)
             {

@@ -87,7 +87,7 @@ namespace NationalInstruments.LabVIEW
 				{
 					StringBuilder sb = new StringBuilder();
 
-					long handle = ((IntPtr) m_ref).ToInt64();
+					long handle = m_ref.ToInt64();
 					sb.AppendFormat ("TARGET handle: 0x{0} ", handle.ToString ("X"));
 
 					Int32 threadId = AppDomain.GetCurrentThreadId();
