@@ -682,8 +682,7 @@ using System.Drawing;
 
       unsafe IntPtr GetFunctionPointerForDelegate(Delegate d)
          {
-         IntPtr fnPtr = new IntPtr(strncpy(d, IntPtr.Zero, 0));
-         return fnPtr;
+         return new IntPtr(strncpy(d, IntPtr.Zero, 0));
          }
 
       #endregion
@@ -1499,8 +1498,7 @@ using System.Drawing;
             ObjectId instanceId = new ObjectId();
             if (pInstance != null)
                {
-               ObjectId instance = new ObjectId ( *pInstance);
-               instanceId = instance;
+               instanceId = new ObjectId ( *pInstance);
                }
 
             Params = new ObjectId[numParams];
@@ -1510,8 +1508,7 @@ using System.Drawing;
 
             for (int p=0; p<numParams;++p)
                {
-               ObjectId newId = new ObjectId(paramDataArray[p]);
-               Params[p] = newId;
+               Params[p] = new ObjectId(paramDataArray[p]);
                paramFlag[p] = paramFlagArray[p];
                }
 
@@ -1568,8 +1565,7 @@ using System.Drawing;
             ObjectId instance = new ObjectId();
             if (classInstance != null)
                {
-               ObjectId classInstanceObjId = new ObjectId(*classInstance);
-               instance = classInstanceObjId;
+               instance = new ObjectId(*classInstance);
                }
 
             LVLicenseContext pLicenseContext = null;

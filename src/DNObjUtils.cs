@@ -119,48 +119,42 @@ namespace NationalInstruments.LabVIEW
 
 				if (freeThis != null)
 				{
-					System.IntPtr dummy1 = new System.IntPtr (freeThis);
-					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr (freeThis));
 					pTypeInfo->TypeName = null;
 				}
 				
 				freeThis = pTypeInfo->SupportData;
 				if (freeThis != null)
 				{
-					System.IntPtr dummy1 = new System.IntPtr (freeThis);
-					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr (freeThis));
 					pTypeInfo->SupportData = null;
 				}
 
 				freeThis = (void*) pTypeInfo->AssemblyName;
 				if (freeThis != null)
 				{
-					System.IntPtr dummy1 = new System.IntPtr (freeThis);
-					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr (freeThis));
 					pTypeInfo->AssemblyName = System.IntPtr.Zero;
 				}
 
 				freeThis = (void*) pTypeInfo->FieldInfo;
 				if (freeThis != null)
 				{
-					System.IntPtr dummy1 = new System.IntPtr (freeThis);
-					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr (freeThis));
 					pTypeInfo->FieldInfo = System.IntPtr.Zero;
 				}
 
 				freeThis = (void*) pTypeInfo->ValueA;
 				if (freeThis != null) 
 				{
-					System.IntPtr dummy1 = new System.IntPtr (freeThis);
-					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr (freeThis));
 					pTypeInfo->ValueA = System.IntPtr.Zero;
 				}
 
 				freeThis = (void*) pTypeInfo->ValueB;
 				if (freeThis != null) 
 				{
-					System.IntPtr dummy1 = new System.IntPtr (freeThis);
-					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (dummy1);
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr (freeThis));
 					pTypeInfo->ValueB = System.IntPtr.Zero;
 				}
 
@@ -185,16 +179,16 @@ namespace NationalInstruments.LabVIEW
 			     return "null";
 			}
 
-			StringBuilder temp = new StringBuilder (0xff);
-			temp.Length = 0;
+			StringBuilder builder = new StringBuilder (0xff);
+			builder.Length = 0;
 
 			for (i = 0; i < bytes.Length; i++)
 			{
 				byte curByte = bytes[i];
-				temp.Append (curByte.ToString ("x2"));
+				builder.Append (curByte.ToString ("x2"));
 			}
 
-			return temp.ToString();
+			return builder.ToString();
 		}
 
 		/// <summary>
@@ -226,8 +220,7 @@ namespace NationalInstruments.LabVIEW
 
 		static public void HFree (System.IntPtr arg)
 		{
-			System.IntPtr null1 = new System.IntPtr(0);
-			if (!arg.Equals(null1)) {
+			if (arg != System.IntPtr.Zero) {
 			    System.Runtime.InteropServices.Marshal.FreeHGlobal (arg);
 			}
 		}
@@ -239,8 +232,7 @@ namespace NationalInstruments.LabVIEW
 		/// </summary>
 		static public unsafe sbyte* ToAnsiString(String arg)
 		{
-			System.IntPtr intPtrVariable = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(arg);
-			return (sbyte*) intPtrVariable.ToPointer ();
+			return (sbyte*) System.Runtime.InteropServices.Marshal.StringToCoTaskMemAnsi(arg).ToPointer ();
 	}
 
 		/// <summary>
@@ -248,8 +240,7 @@ namespace NationalInstruments.LabVIEW
 		/// </summary>
 		static public unsafe void FreeAnsiString(sbyte* arg)
 		{
-			System.IntPtr intPtrVariable = new System.IntPtr((void*) arg);
-			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (intPtrVariable);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr((void*) arg));
 		}
 
 		/// <summary>
@@ -261,8 +252,7 @@ namespace NationalInstruments.LabVIEW
 		{
 			if (arg == null)
 				return null;  // as .NET's StringToCoTaskMemUni; Mono's throws
-			System.IntPtr intPtrVariable = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUni(arg);
-			return (char*)intPtrVariable.ToPointer ();
+			return (char*) System.Runtime.InteropServices.Marshal.StringToCoTaskMemUni(arg).ToPointer ();
 	}
 
 		/// <summary>
@@ -270,8 +260,7 @@ namespace NationalInstruments.LabVIEW
 		/// </summary>
 		static public unsafe void FreeUnicodeString(char* arg)
 		{
-			System.IntPtr intPtrVariable = new System.IntPtr ((void*) arg);
-			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (intPtrVariable);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (new System.IntPtr ((void*) arg));
 		}
 
 		/// <summary>

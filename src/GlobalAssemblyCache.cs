@@ -10,10 +10,9 @@ namespace NationalInstruments.LabVIEW
 	{
 		public static IAssemblyEnum GetAssemblyEnumerator() 
 		{
-			int hresult = 0;
 			IAssemblyEnum enumerator = null;
 		
-			hresult = FusionFunctions.CreateAssemblyEnum(ref enumerator, new IntPtr(0), null, AssemblyCacheFlags.GAC, new IntPtr(0));
+			int hresult = FusionFunctions.CreateAssemblyEnum(ref enumerator, IntPtr.Zero, null, AssemblyCacheFlags.GAC, IntPtr.Zero);
 			
 			if(hresult < 0) 
 			{

@@ -169,8 +169,7 @@ partial class LVConvert
    /// <param name="data">the double value</param>
    public static decimal FromFDDec(double data)
    {   
-      decimal dec = new decimal(data);
-      return dec;
+      return new decimal(data);
    }
 
    //converts a native bool code to a CLR bool

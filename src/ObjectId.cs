@@ -22,8 +22,7 @@ namespace NationalInstruments.LabVIEW
 			m_ref = System.IntPtr.Zero;
 			if (null != obj)
 			{
-				IntPtr temp = (IntPtr) GCHandle.Alloc (obj);
-				m_ref = temp;
+				m_ref = (IntPtr) GCHandle.Alloc (obj);
 			}
 		}
 
@@ -83,7 +82,7 @@ namespace NationalInstruments.LabVIEW
 					GCHandle h = ((GCHandle) m_ref);
 					o = h.Target;
 				}
-				catch (Exception temp)
+				catch (Exception e)
 				{
 					StringBuilder sb = new StringBuilder();
 
@@ -93,7 +92,7 @@ namespace NationalInstruments.LabVIEW
 					Int32 threadId = AppDomain.GetCurrentThreadId();
 					sb.AppendFormat (" in domain [{0}] and thread {1}", AppDomain.CurrentDomain.FriendlyName, threadId.ToString ());
 
-					throw (new DNError (sb.ToString (), temp));
+					throw (new DNError (sb.ToString (), e));
 				}
 
 				return o;
@@ -115,8 +114,7 @@ namespace NationalInstruments.LabVIEW
 		/// </summary>
 		public string ToString(string format)
 		{
-			Int64 l = m_ref.ToInt64();
-			return l.ToString(format);
+			return m_ref.ToInt64().ToString(format);
 		}
 		
 		#region operators
@@ -157,9 +155,7 @@ namespace NationalInstruments.LabVIEW
 
 		static ObjectId()
 		{
-			ObjectId o = new ObjectId(System.IntPtr.Zero);
-
-			ObjectId.Zero = o;
+			ObjectId.Zero = new ObjectId(System.IntPtr.Zero);
 		}
 	}
 
