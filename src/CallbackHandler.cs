@@ -100,7 +100,7 @@ namespace NationalInstruments.LabVIEW
             // args[1]        = (type)param_2;
             // (...)
             // args[N-1] = (type)param_N;
-            int cc = 0;
+            int paramIndex = 0;
             foreach( Type type in parameterTypes )
             {
                 Type copy = type;
@@ -110,15 +110,15 @@ namespace NationalInstruments.LabVIEW
                 }
 
                 ilgen.Emit(OpCodes.Ldloc, localInputArray );
-                ilgen.Emit(OpCodes.Ldc_I4, cc );                // array element index
+                ilgen.Emit(OpCodes.Ldc_I4, paramIndex );                // array element index
 
-                ilgen.Emit(OpCodes.Ldarg, cc + 1);
+                ilgen.Emit(OpCodes.Ldarg, paramIndex + 1);
                 if(byRef)
                     ilgen.Emit(OpCodes.Ldobj, copy);
                 if( copy.IsValueType )
                     ilgen.Emit(OpCodes.Box, copy);
                 ilgen.Emit(OpCodes.Stelem_Ref);
-                cc ++;
+                paramIndex ++;
             }
 
 
@@ -129,9 +129,9 @@ namespace NationalInstruments.LabVIEW
             if(IsNotVoid(returnType ) )
             {
                 Type[] thConst = new Type[] { typeof(System.RuntimeTypeHandle) };
-                MethodInfo typetFromHandle = typeof(System.Type).GetMethod("GetTypeFromHandle", thConst);
+                MethodInfo typeFromHandle = typeof(System.Type).GetMethod("GetTypeFromHandle", thConst);
                 ilgen.Emit(OpCodes.Ldtoken, returnType);
-                ilgen.EmitCall(OpCodes.Call, typetFromHandle, null);
+                ilgen.EmitCall(OpCodes.Call, typeFromHandle, null);
                 ilgen.Emit(OpCodes.Stloc, localRetType);
             }
 
@@ -158,7 +158,7 @@ namespace NationalInstruments.LabVIEW
 
             
             // by-ref arguments are written back
-            cc = 0;
+            paramIndex = 0;
             foreach( Type type in parameterTypes )
             {
                 // storing pointer back into input variables
@@ -166,9 +166,9 @@ namespace NationalInstruments.LabVIEW
                 if (copy.HasElementType && copy.IsByRef) {
                     copy = copy.GetElementType();
 
-                    ilgen.Emit(OpCodes.Ldarg, cc + 1);
+                    ilgen.Emit(OpCodes.Ldarg, paramIndex + 1);
                     ilgen.Emit(OpCodes.Ldloc, localInputArray);
-                    ilgen.Emit(OpCodes.Ldc_I4, cc);         // array element index
+                    ilgen.Emit(OpCodes.Ldc_I4, paramIndex);         // array element index
                     ilgen.Emit(OpCodes.Ldelem_Ref);
                     if ( copy.IsValueType ) {
                         ilgen.Emit( OpCodes.Unbox, copy );
@@ -181,7 +181,7 @@ namespace NationalInstruments.LabVIEW
                         ilgen.Emit(OpCodes.Stind_Ref);
                     }
                 }
-                cc ++;
+                paramIndex ++;
             }
 
 
