@@ -1345,7 +1345,7 @@ using System.Drawing;
             Type childType = GetType(childAssembly, new String(childTypeName));
             Type parentType = GetType(parentAssembly, new String(parentTypeName));
 
-            *retval =  (parentType.IsAssignableFrom(childType) == true) ? 1 : 0;
+            *retval =  parentType.IsAssignableFrom(childType) ? 1 : 0;
             }
          catch (System.Exception e)
             {
@@ -2109,7 +2109,7 @@ using System.Drawing;
             Type type = GetType(lvAssembly, new String (typeName));
             ObjectId objId = new ObjectId (objectId);
 
-            *isOK = (m_runtime.IsDownCastOK(objId, type) == true) ? 1 : 0;
+            *isOK = m_runtime.IsDownCastOK(objId, type) ? 1 : 0;
             }
          catch (System.Exception e)
             {

@@ -64,7 +64,7 @@ namespace NationalInstruments.LabVIEW
 
         // Invokes a static or instance method. Slot 0 of types and Params is the return value,
         // the rest are the arguments; by-ref results go back into Params.
-        public unsafe void InvokeMethod(int invokeType, Type type, Object objectId, String methodName,
+        public unsafe void InvokeMethod(int invokeType, Type type, Object invokingObject, String methodName,
             Type[] types, int[] paramFlag, Object[] Params, IntPtr tdArray)
         {
             try
@@ -87,10 +87,10 @@ namespace NationalInstruments.LabVIEW
                 if (INVOKER_STATIC != invokeType)
                 {
                     // Only a local object, not a transparent proxy, is asked for its ISynchronizeInvoke.
-                    if (false == RemotingServices.IsTransparentProxy(objectId))
-                        invoker = objectId as ISynchronizeInvoke;
+                    if (false == RemotingServices.IsTransparentProxy(invokingObject))
+                        invoker = invokingObject as ISynchronizeInvoke;
                     if (invoker == null)
-                        invoker = m_syncInvokeTable.LookupControl(objectId);
+                        invoker = m_syncInvokeTable.LookupControl(invokingObject);
                 }
 
                 Object result;
@@ -98,11 +98,11 @@ namespace NationalInstruments.LabVIEW
                 {
                     // We need to invoke the method on the control's thread.
                     Delegate d = new InvokeDelegate(methodInfo.Invoke);
-                    result = invoker.Invoke(d, new Object[] { objectId, args });
+                    result = invoker.Invoke(d, new Object[] { invokingObject, args });
                 }
                 else
                 {
-                    result = methodInfo.Invoke(objectId, args);
+                    result = methodInfo.Invoke(invokingObject, args);
                 }
 
                 Params[0] = result;

@@ -67,7 +67,7 @@ namespace NationalInstruments.LabVIEW
         // For a set, pParameter holds the new property value;
         // for a get, pParameter receives the current value of the property.
         public unsafe
-        void InvokeProperty(int invokeType, Type type, Object objectId,
+        void InvokeProperty(int invokeType, Type type, Object invokingObject,
             String propertyName,
             Type propertyType,
             [MarshalAs(UnmanagedType.U1)] bool getProperty,
@@ -112,13 +112,13 @@ namespace NationalInstruments.LabVIEW
                     }
                     // Only a local object, not a transparent proxy, is asked for its ISynchronizeInvoke.
                     invoker = null;
-                    if (false == RemotingServices.IsTransparentProxy(objectId))
-                        invoker = objectId as ISynchronizeInvoke;
+                    if (false == RemotingServices.IsTransparentProxy(invokingObject))
+                        invoker = invokingObject as ISynchronizeInvoke;
 
                     if (invoker == null)
                     {
                         // If we don't have a ISI then try to get it out of our own table.
-                        invoker = m_syncInvokeTable.LookupControl(objectId);
+                        invoker = m_syncInvokeTable.LookupControl(invokingObject);
                     }
 
                     if (getProperty)
@@ -128,13 +128,13 @@ namespace NationalInstruments.LabVIEW
                         {
                             // We need to invoke the property on the controls CTL.
                             Delegate d = new GetValueDelegate(propertyInfo.GetValue);
-                            Object[] GetterParameters = new Object[2] { objectId, null };
+                            Object[] GetterParameters = new Object[2] { invokingObject, null };
                             _pParameter = invoker.Invoke(d, GetterParameters);
                         }
                         else
                         {
                             // GetValue on the underlying object.
-                            _pParameter = propertyInfo.GetValue(objectId, null);
+                            _pParameter = propertyInfo.GetValue(invokingObject, null);
                         }
                         pParameter = _pParameter;
                         if ((invoker != null) && (_pParameter != null) && (false == typeof(ISynchronizeInvoke).IsAssignableFrom(_pParameter.GetType())))
@@ -155,13 +155,13 @@ namespace NationalInstruments.LabVIEW
                         {
                             // We need to invoke the property on the control's CTL.
                             Delegate d = new SetValueDelegate(propertyInfo.SetValue);
-                            Object[] SetterParameters = new Object[3] { objectId, _pParameter, null };
+                            Object[] SetterParameters = new Object[3] { invokingObject, _pParameter, null };
                             _pParameter = invoker.Invoke(d, SetterParameters);
                         }
                         else
                         {
                             // SetValue on the underlying object.
-                            propertyInfo.SetValue(objectId, _pParameter, null);
+                            propertyInfo.SetValue(invokingObject, _pParameter, null);
                         }
                     }
                 }
@@ -380,17 +380,14 @@ namespace NationalInstruments.LabVIEW
         // Returns the ObjectId for the given IUnknown.
         public ObjectId GetObjectForIUnknown(IntPtr pIUnknown)
         {
-            ObjectId objectId;
-            Object theObject = Marshal.GetObjectForIUnknown(pIUnknown);
-            objectId = new ObjectId(theObject);
-            return objectId;
+            return new ObjectId(Marshal.GetObjectForIUnknown(pIUnknown));
         }
 
         // Converts LabVIEW in param into DN object per specified LabVIEW type info
         public unsafe 
         ObjectId ConvertToDNType(IntPtr iPLvData, IntPtr iTd, Type type)
         {
-            return Converter.ConvertToDNType(iPLvData.ToPointer(), (IlvTypeDescriptor*)iTd.ToPointer(), type); ;
+            return Converter.ConvertToDNType(iPLvData.ToPointer(), (IlvTypeDescriptor*)iTd.ToPointer(), type);
         }
         // Converts LabVIEW out param into DN object per specified LabVIEW type info
         public unsafe object ConvertToDNTypeNew(IntPtr iPLvData, IntPtr iTd, Type type)
@@ -403,7 +400,7 @@ namespace NationalInstruments.LabVIEW
         void ConvertToLVType(ref ObjectId pDNDataObject, IntPtr iPLvData, IntPtr iTd,
         [MarshalAs(UnmanagedType.U1)] bool freeData)
         {
-            Converter.ConvertToLVType(ref pDNDataObject, iPLvData.ToPointer(), (IlvTypeDescriptor*)iTd.ToPointer(), freeData == true ? 1 : 0);
+            Converter.ConvertToLVType(ref pDNDataObject, iPLvData.ToPointer(), (IlvTypeDescriptor*)iTd.ToPointer(), freeData ? 1 : 0);
         }
         // Converts LabVIEW out param into an IntPtr.
         // On error, the LabVIEW out param is set to the default value.
@@ -418,7 +415,7 @@ namespace NationalInstruments.LabVIEW
         public bool IsDownCastOK(ObjectId objectId, Type type)
         {
             Object target = objectId.Target;
-            return (type.IsInstanceOfType(target) ? true : false);
+            return type.IsInstanceOfType(target);
         }
 
         // Only a .NET refnum can hold a control.
