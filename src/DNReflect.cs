@@ -69,20 +69,20 @@ namespace NationalInstruments.LabVIEW
         public static unsafe 
         void GetAssemblyInfoForDisplay(Assembly assembly, LVAssemblyInfoForDisplay* pAssembly) 
         {
-            String Loc_AssemblyName =  null;
-            String Loc_Culture = null;
-            String Loc_PublicKeyToken = null;
-            String Loc_Version =  null;
+            String name =  null;
+            String culture = null;
+            String publicKeyToken = null;
+            String version =  null;
 
             if ( (assembly != null) && (pAssembly != null) ) 
             {
                 try
                 {
-                DNObjUtils.ParseAssemblyName(assembly.FullName,ref Loc_AssemblyName, ref Loc_Culture, ref Loc_PublicKeyToken, ref Loc_Version);
-                pAssembly->Name                 = DNObjUtils.ToUnicodeString(Loc_AssemblyName);
-                pAssembly->Culture              = DNObjUtils.ToUnicodeString(Loc_Culture);
-                pAssembly->PublicKeyToken       = DNObjUtils.ToUnicodeString(Loc_PublicKeyToken);
-                pAssembly->Version              = DNObjUtils.ToUnicodeString(Loc_Version);
+                DNObjUtils.ParseAssemblyName(assembly.FullName,ref name, ref culture, ref publicKeyToken, ref version);
+                pAssembly->Name                 = DNObjUtils.ToUnicodeString(name);
+                pAssembly->Culture              = DNObjUtils.ToUnicodeString(culture);
+                pAssembly->PublicKeyToken       = DNObjUtils.ToUnicodeString(publicKeyToken);
+                pAssembly->Version              = DNObjUtils.ToUnicodeString(version);
 
                 pAssembly->RuntimeVersion       = DNObjUtils.ToUnicodeString(assembly.ImageRuntimeVersion);
                 pAssembly->CodeBase             = DNObjUtils.ToUnicodeString(assembly.CodeBase);
@@ -191,7 +191,7 @@ namespace NationalInstruments.LabVIEW
                     int propertyCount = properties.Length;
                     for (int propertyIterator = 0; propertyIterator < propertyCount; ++propertyIterator) 
                     {
-                        PropertyInfo property = (PropertyInfo)properties[propertyIterator];
+                        PropertyInfo property = properties[propertyIterator];
 
                         if (property.GetIndexParameters().Length > 0)
                         {
@@ -213,7 +213,7 @@ namespace NationalInstruments.LabVIEW
                     int propertyCount = properties.Length;
                     for (int propertyIterator = 0; propertyIterator < propertyCount; ++propertyIterator) 
                     {
-                        PropertyInfo property = (PropertyInfo)properties[propertyIterator];
+                        PropertyInfo property = properties[propertyIterator];
                         if (property.GetIndexParameters().Length > 0)
                         {
                             MethodInfo methodForThisProperty;
@@ -235,7 +235,7 @@ namespace NationalInstruments.LabVIEW
             pMethList->nItems = 0;
             if (! bLoadMeths && type.IsValueType)
             {
-                pMethList->pMList = DNObjUtils.Malloc(((uint)nNoOfItems + 1) * (uint)sizeof(void*));
+                pMethList->pMList = DNObjUtils.Malloc((nNoOfItems + 1) * (uint)sizeof(void*));
                 AddMethod(pMethList, type.Name, type, null, 0);
             }
             else
@@ -244,7 +244,7 @@ namespace NationalInstruments.LabVIEW
             {
                 if (bLoadMeths)
                 {
-                    method = (MethodInfo)meths[i];
+                    method = meths[i];
                     //Do not consider Protected/Private also
                     if (method.IsPublic && !method.IsConstructor &&
                         (!method.IsSpecialName || arListMethodsWithIndexParameters.IndexOf(method) >= 0))
