@@ -276,8 +276,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, a, 0, a.Length);
          }
 
          array = a;
@@ -289,8 +289,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, (int[]) (object) a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, (int[]) (object) a, 0, a.Length);
          }
 
          array = a;
@@ -302,8 +302,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, a, 0, a.Length);
          }
 
          array = a;
@@ -315,8 +315,8 @@ partial class LVConvert
          
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, a, 0, a.Length);
          }
 
          array = a;
@@ -329,8 +329,8 @@ partial class LVConvert
          if (a != null)
          {
             
-         System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-         System.Runtime.InteropServices.Marshal.Copy(dest1, a, 0, a.Length);
+         System.IntPtr source = new System.IntPtr((void*) arrP);
+         System.Runtime.InteropServices.Marshal.Copy(source, a, 0, a.Length);
          }
          array = a;
       }
@@ -341,8 +341,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*)arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, (short[]) (object) a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*)arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, (short[]) (object) a, 0, a.Length);
          }
          array = a;
       }
@@ -353,8 +353,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, a, 0, a.Length);
          }
          array = a;
       }
@@ -365,8 +365,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, (long[]) (object) a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, (long[]) (object) a, 0, a.Length);
          }
          array = a;
       }
@@ -377,8 +377,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, a, 0, a.Length);
          }
          array = a;
       }
@@ -390,8 +390,8 @@ partial class LVConvert
          if (a != null)
          {
             
-         System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-         System.Runtime.InteropServices.Marshal.Copy(dest1, a, 0, a.Length);
+         System.IntPtr source = new System.IntPtr((void*) arrP);
+         System.Runtime.InteropServices.Marshal.Copy(source, a, 0, a.Length);
          }
          array = a;
       }
@@ -402,8 +402,8 @@ partial class LVConvert
 
          if (a != null)
          {
-            System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-            System.Runtime.InteropServices.Marshal.Copy(dest1, (byte[]) (object) a, 0, a.Length);
+            System.IntPtr source = new System.IntPtr((void*) arrP);
+            System.Runtime.InteropServices.Marshal.Copy(source, (byte[]) (object) a, 0, a.Length);
          }
 
          array = a;
@@ -429,20 +429,20 @@ partial class LVConvert
 
             if (a != null)
             {
-               System.IntPtr dest1 = new System.IntPtr((void*) arrP);
-               System.Runtime.InteropServices.Marshal.Copy(a, 0, dest1, a.Length);
+               System.IntPtr dest = new System.IntPtr((void*) arrP);
+               System.Runtime.InteropServices.Marshal.Copy(a, 0, dest, a.Length);
                rv = true;
             }
          }
          else if (elementType.Equals(typeof(UInt32)))
          {
-            UInt32[] a1;
-            a1 = pArray as UInt32[];
+            UInt32[] a;
+            a = pArray as UInt32[];
 
-            if (a1 != null)
+            if (a != null)
             {
                System.IntPtr dest = new System.IntPtr((void*) arrP);
-               System.Runtime.InteropServices.Marshal.Copy((int[]) (object) a1, 0, dest, a1.Length);
+               System.Runtime.InteropServices.Marshal.Copy((int[]) (object) a, 0, dest, a.Length);
                rv = true;
             }
          }
