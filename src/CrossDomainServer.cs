@@ -2000,12 +2000,12 @@ using System.Drawing;
                   Type type, ref object pDNData)
          {
          IntPtr pDataAsIntPtr; 
-         IntPtr pDataIntPtr;
+         IntPtr tdIntPtr;
 
-         pDataIntPtr = new IntPtr((void *)td);
+         tdIntPtr = new IntPtr((void *)td);
          pDataAsIntPtr = new IntPtr(pLvData);
          
-         pDNData = m_runtime.ConvertToDNTypeNew(pDataAsIntPtr, pDataIntPtr, type);
+         pDNData = m_runtime.ConvertToDNTypeNew(pDataAsIntPtr, tdIntPtr, type);
          }
 
       unsafe int DNConvertToDNType([In]void * pLvData, [In]IlvTypeDescriptor * td,
@@ -2022,12 +2022,12 @@ using System.Drawing;
                type = GetType(lvAssembly, new String (typeName));
 
             IntPtr pDataAsIntPtr; 
-            IntPtr pDataIntPtr;
+            IntPtr tdIntPtr;
 
-            pDataIntPtr = new IntPtr((void *)td);
+            tdIntPtr = new IntPtr((void *)td);
             pDataAsIntPtr = new IntPtr(pLvData);
             
-            ObjectId objId = m_runtime.ConvertToDNType(pDataAsIntPtr, pDataIntPtr, type);
+            ObjectId objId = m_runtime.ConvertToDNType(pDataAsIntPtr, tdIntPtr, type);
 
             *pDNData = objId.ToNative();
             }
@@ -2051,12 +2051,12 @@ using System.Drawing;
             return;
 
          IntPtr pDataAsIntPtr; 
-         IntPtr pDataIntPtr;
+         IntPtr tdIntPtr;
 
-         pDataIntPtr = new IntPtr((void *)td);
+         tdIntPtr = new IntPtr((void *)td);
          pDataAsIntPtr = new IntPtr(pLvData);
          
-         m_runtime.ConvertToLVTypeNew(pDNDataObject, pDataAsIntPtr, pDataIntPtr);
+         m_runtime.ConvertToLVTypeNew(pDNDataObject, pDataAsIntPtr, tdIntPtr);
          }
 
       unsafe int DNConvertToLVType(int * pDNDataObject, 
